@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace MinikGunce
 {
@@ -345,7 +345,7 @@ namespace MinikGunce
             string alarm = Mg.AyarSaat(app, "alarm_saati", "09:30");
             var gelmeyen = Mg.Gelmeyenler(app);
             var ozet = Ui.Buton("Kapı ekranında aç", "ikincil", "giris",
-                () => Gezgin.Sayfa("kapi", new { mod = "gelmeyen" }));
+                () => Gezgin.Sayfa("kapi", new { sekme = "gelmeyen" }));
             // The button is built before the early returns because it is shared by the "before
             // alarm" view and the list view.
             ozet.HorizontalAlignment = HorizontalAlignment.Left;

@@ -1,8 +1,8 @@
-// GENEL BELGELER (ALMERO.Belge) — okul öncesi: kayıt sözleşmesi (ödeme + KVKK + izinler), tahsilat makbuzu,
+// GENEL BELGELER (CY.Belge) — okul öncesi: kayıt sözleşmesi (ödeme + KVKK + izinler), tahsilat makbuzu,
 // acil durum kartı.
 using System.Globalization;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Belge;
+using CY.Veri;
 using static MinikGunce.Mg;
 
 namespace MinikGunce;

@@ -431,7 +431,7 @@ public static class MgRaporlar
             "Çocuk × alerjen matrisi");
 
         // Önümüzdeki 7 günün menü çakışmaları — MenuCakisma'yı tekrar yürütelim.
-        long? sinifId = sinifKosul.Var("sinif_id") ? Mg.OgretmenSinif(app) ?? 0 : null;
+        long? sinifId = sinifKosul.Var("sinif_id") ? Mg.OgretmenSinif(app) ?? -1 : null;
         var ileri = new List<object[]>();
         for (int j = 0; j < 7; j++)
         {

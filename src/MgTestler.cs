@@ -111,10 +111,10 @@ public static class MgTestler
             decimal matrah = Mg.Yuvarla(beklenen / 1.1m, 2);
             app.Dogrula(Math.Abs(r2.Ondalik("matrah") - matrah) < 0.01m && Math.Abs(r2.Ondalik("kdv_tutari") - Mg.Yuvarla(beklenen - matrah, 2)) < 0.01m,
                 "KDV ayrıştırması hatalı: " + D(r2["matrah"]) + " + " + D(r2["kdv_tutari"]));
-            // These are fixed expected prorated month fractions for start dates in mid-November
+            // These are fixed expected billed month counts for start dates in mid-November
             // with a 0.5 factor.
-            app.Dogrula(Math.Abs(Mg.KistAy("2099-11-20", "2099-09-01", "2100-06-30", 0.5m) - 0.75m) < 0.001m
-                     && Math.Abs(Mg.KistAy("2099-11-10", "2099-09-01", "2100-06-30", 0.5m) - 0.8m) < 0.001m,
+            app.Dogrula(Math.Abs(Mg.KistAy("2099-11-20", "2099-09-01", "2100-06-30", 0.5m) - 7.5m) < 0.001m
+                     && Math.Abs(Mg.KistAy("2099-11-10", "2099-09-01", "2100-06-30", 0.5m) - 8m) < 0.001m,
                 "Kıst ay hesabı hatalı.");
         });
 

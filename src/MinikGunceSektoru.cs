@@ -140,13 +140,13 @@ public sealed class MinikGunceSektoru : ArayuzSektoru
 
         // ------------------------ sozlesme -------------------------------
         d.Varsayilan("sozlesme", "egitim_yili", app => Mg.EgitimYili(app));
-        d.Varsayilan("sozlesme", "baslangic", app => Mg.Donem(app).Basla);
-        d.Varsayilan("sozlesme", "bitis", app => Mg.Donem(app).Biter);
+        d.Varsayilan("sozlesme", "baslangic", app => Mg.Donem(app).Bas);
+        d.Varsayilan("sozlesme", "bitis", app => Mg.Donem(app).Bit);
         d.Varsayilan("sozlesme", "kdv_orani", app => app.SektorAyar("kdv_orani", 10));
         // Takes the year-month prefix of the term start and fixes the day to 05, e.g. a start of
         // 2024-09-16 gives 2024-09-05; this assumes a yyyy-MM-dd date.
         d.Varsayilan("sozlesme", "ilk_taksit_tarihi", app =>       // dönemin ayının 5'i
-            Mg.Donem(app).Basla[..8] + "05");
+            Mg.Donem(app).Bas[..8] + "05");
         d.KaydetOnce("sozlesme", (s, eski, app, kalemler) => Mg.SozlesmeOnce(s, eski, app, kalemler));
         d.KaydetSonra("sozlesme", (s, eski, app, _) => Mg.SozlesmeSonra(s, eski, app));
         d.DetayEk("sozlesme", (k, app) => MgArayuz.SozlesmeDetay(k, app));
@@ -289,14 +289,14 @@ public sealed class MinikGunceSektoru : ArayuzSektoru
                 "SELECT `cocuk_id` FROM `yoklama` WHERE `tarih` = ? AND `durum` = 'geldi' AND `cikis_saati` IS NULL ORDER BY `id` LIMIT 1", bugun);
         // With no child inside, the handover screen is skipped rather than opened empty.
         if (teslimEdilecek != 0)
-            yield return new EkranSenaryosu("sayfa-kapi-teslim", "s:kapi", new { cocuk = teslimEdilecek, ekran = "cikis" });
+            yield return new EkranSenaryosu("sayfa-kapi-teslim", "s:kapi", new { cocuk = teslimEdilecek, islem = "cikis" });
         var gelmeyen = Mg.Gelmeyenler(app).FirstOrDefault();
         if (gelmeyen != null)
-            yield return new EkranSenaryosu("sayfa-kapi-giris", "s:kapi", new { cocuk = gelmeyen.Cocuk.Id, ekran = "giris" });
-        yield return new EkranSenaryosu("sayfa-kapi-gelmeyen", "s:kapi", new { ekran = "gelmeyen" });
+            yield return new EkranSenaryosu("sayfa-kapi-giris", "s:kapi", new { cocuk = gelmeyen.Cocuk.Id, islem = "giris" });
+        yield return new EkranSenaryosu("sayfa-kapi-gelmeyen", "s:kapi", new { sekme = "gelmeyen" });
         yield return new EkranSenaryosu("sayfa-kapi-yasak", "s:kapi", new
         {
-            ihlal = "TESLİM YASAĞI: Cengiz Korkmaz bu çocuğu teslim alamaz (Bursa 3. Aile Mahkemesi koruma kararı — teslim yasak, görürseniz müdüre haber verin).",
+            yasak = "TESLİM YASAĞI: Cengiz Korkmaz bu çocuğu teslim alamaz (Bursa 3. Aile Mahkemesi koruma kararı — teslim yasak, görürseniz müdüre haber verin).",
         });
 
         if (app.Listele("sinif", new Kosul { ["bebek_sinifi"] = 1, ["aktif"] = 1 }, "id ASC", 1).FirstOrDefault() is { } bs)
@@ -308,12 +308,12 @@ public sealed class MinikGunceSektoru : ArayuzSektoru
         if (app.Listele("cocuk", new Kosul { ["ad"] = "Mert", ["kayit_durumu"] = "aktif" }, null, 1).FirstOrDefault() is { } mert)
             yield return new EkranSenaryosu("sayfa-ucret-hesapla-kist", "s:ucret-hesapla", new
             {
-                cocuk = mert.Id, kdvDahil = "1", baslangic = Tr.TarihEkle(Mg.Donem(app).Basla, 50), kistUygula = "1",
+                cocuk = mert.Id, kdvDahil = "1", baslangic = Tr.TarihEkle(Mg.Donem(app).Bas, 50), kistUygula = "1",
                 kardes = "1", personel = "1", pesin = "1", taksitli = "1",
             });
 
-        yield return new EkranSenaryosu("sayfa-tahsilat-masasi-gec-alma", "s:tahsilat-masasi", new { ekran = "gec-alma" });
-        yield return new EkranSenaryosu("sayfa-tahsilat-masasi-ek-ucret", "s:tahsilat-masasi", new { ekran = "ek-ucret" });
+        yield return new EkranSenaryosu("sayfa-tahsilat-masasi-gec-alma", "s:tahsilat-masasi", new { sekme = "gec-alma" });
+        yield return new EkranSenaryosu("sayfa-tahsilat-masasi-ek-ucret", "s:tahsilat-masasi", new { sekme = "ek-ucret" });
 
         if (app.Listele("sozlesme", new Kosul { ["durum"] = "feshedildi" }, "id ASC", 1).FirstOrDefault() is { } fes)
             yield return new EkranSenaryosu("liste-sozlesme-fesih", "v:sozlesme", fes.Id);

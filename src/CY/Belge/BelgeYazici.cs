@@ -160,7 +160,8 @@ public sealed class BelgeYazici
         .kutu h2 { font-size: 10.5pt; margin: 0 0 5px; padding-bottom: 3px; border-bottom: 1px solid #ccc; }
         .iki-sutun, .kutular { display: flex; gap: 10px; }
         .iki-sutun > div, .kutular > .kutu { flex: 1 1 0; min-width: 0; }
-        .iki-sutun .kutu { margin: 8px 0; height: calc(100% - 16px); }
+        .iki-sutun > div { display: flex; flex-direction: column; }
+        .iki-sutun > div > .kutu { flex: 1 1 auto; }
         table { border-collapse: collapse; width: 100%; }
         table.tanim th { text-align: left; font-weight: 600; width: 38%; padding: 2px 6px 2px 0; vertical-align: top; }
         table.tanim td { padding: 2px 0; vertical-align: top; }

@@ -61,15 +61,16 @@ public static partial class Baslat
     public static int TestleriCalistir(ArayuzSektoru sektor, TextWriter cikti)
     {
         int gecen = 0, kalan = 0;
-        var testler = new Davranis();
-        sektor.Davranislar(testler);
-        foreach (var (ad, fn) in testler.Testler)
+        var davranis = new Davranis();
+        sektor.Davranislar(davranis);
+        var tanim = SektorTanimi.Yukle(sektor.GetType().Assembly, sektor.Marka.AsciiAd + ".json");
+        foreach (var (ad, fn) in davranis.Testler)
         {
             string klasor = Path.Combine(Path.GetTempPath(), sektor.Marka.AsciiAd + "-test-" + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(klasor);
             try
             {
-                using var app = UygulamaAc(sektor, ":memory:", klasor);
+                using var app = new Uygulama(tanim, davranis, ":memory:", klasor);
                 fn(app);
                 gecen++;
                 cikti.WriteLine("PASS  " + ad);

@@ -222,9 +222,6 @@ internal sealed class KayitEkrani : AnaPencere.Ekran
     /// <summary>Bir alanın düzenleyicisi: öğe (etiketli ya da tablo hücresi) ve girilen değeri okuyan işlev.</summary>
     private sealed class Duzenleyici
     {
-        private static readonly string[] TarihSaatBicimleri =
-            { "dd.MM.yyyy HH:mm", "d.M.yyyy H:mm", "dd.MM.yyyy HH:mm:ss", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "dd.MM.yyyy", "yyyy-MM-dd" };
-
         private Duzenleyici(FrameworkElement oge, Func<object?> oku, bool salt, bool genis)
         {
             Oge = oge;
@@ -295,7 +292,7 @@ internal sealed class KayitEkrani : AnaPencere.Ekran
                 }
                 case AlanTurleri.TarihSaat:
                 {
-                    var m = Ui.Metin(etiket, DateTime.TryParseExact(metin, TarihSaatBicimleri, Inv, DateTimeStyles.None, out var ts) ? ts.ToString("dd.MM.yyyy HH:mm", Inv) : metin, "gg.aa.yyyy SS:dd");
+                    var m = Ui.Metin(etiket, Cevir.Tarih(metin) is DateTime ts ? ts.ToString("dd.MM.yyyy HH:mm", Inv) : metin, "gg.aa.yyyy SS:dd");
                     return Yap(m, () => TarihSaatCoz(m.Deger, ad));
                 }
                 case AlanTurleri.Coklu:
@@ -381,7 +378,7 @@ internal sealed class KayitEkrani : AnaPencere.Ekran
         {
             string s = metin.Trim();
             if (s.Length == 0) return null;
-            if (DateTime.TryParseExact(s, TarihSaatBicimleri, Inv, DateTimeStyles.None, out var d)) return d.ToString("yyyy-MM-dd HH:mm:ss", Inv);
+            if (Cevir.Tarih(s) is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss", Inv);
             throw new Hata(ad + ": tarih ve saati gg.aa.yyyy SS:dd biçiminde yazın (örn. 05.03.2025 14:30).");
         }
 

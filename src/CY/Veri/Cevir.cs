@@ -62,7 +62,7 @@ public static class Cevir
     {
         if (v is DateTime d) return d;
         string s = Metin(v).Trim();
-        string[] bicimler = { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd", "dd.MM.yyyy HH:mm", "dd.MM.yyyy" };
+        string[] bicimler = { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "d.M.yyyy H:mm", "dd.MM.yyyy" };
         return DateTime.TryParseExact(s, bicimler, Inv, DateTimeStyles.None, out var x) ? x : null;
     }
 }

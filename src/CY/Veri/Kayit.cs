@@ -64,8 +64,9 @@ public sealed class Kosul : IEnumerable<KeyValuePair<string, object?>>
 
     private static (string Alan, string Islec) Ayir(string anahtar)
     {
-        int i = anahtar.Trim().IndexOf(' ');
-        return i < 0 ? (anahtar.Trim(), "=") : (anahtar.Trim()[..i], anahtar.Trim()[(i + 1)..].Trim());
+        string a = anahtar.Trim();
+        int i = a.IndexOf(' ');
+        return i < 0 ? (a, "=") : (a[..i], a[(i + 1)..].Trim());
     }
 
     /// <summary>WHERE gövdesini (boşsa "1=1") ve sırasıyla parametrelerini verir.</summary>

@@ -136,6 +136,24 @@ public class CekirdekTestleri
     }
 
     [Fact]
+    public void TurkceHarflerleAramaSiralamaVeYazilanSayilar()
+    {
+        using var app = Ortak.Demo();
+        string Bulunan(string q) => app.Listele("cocuk", new Kosul { ["ad ara"] = q }).Single().Metin("ad");
+        Assert.Equal(("Çınar", "Ömer Asaf"), (Bulunan("çınar"), Bulunan("ömer")));
+        var adlar = app.Listele("cocuk", null, "ad ASC").Select(c => c.Metin("ad")).ToList();
+        foreach (var (once, ad, sonra) in new[] { ("Bora", "Çınar", "Defne"), ("Emir", "İpek", "Kerem"), ("Nehir", "Ömer Asaf", "Poyraz") })
+            Assert.True(adlar.IndexOf(once) >= 0 && adlar.IndexOf(once) < adlar.IndexOf(ad) && adlar.IndexOf(ad) < adlar.IndexOf(sonra), string.Join(", ", adlar));
+
+        decimal? Oku(string s) => Alan.SayiCoz(s, out var d) ? d : null;
+        Assert.Equal(new decimal?[] { 1234.5m, 38.5m, 19500m, 37.8m, null }, new[] { "1.234,50", "38,5", "19.500", "37.8", "1,2,3" }.Select(Oku));
+        var ates = app.Tanim.Ayarlar.Single(a => a.Anahtar == "ates_esigi");
+        Assert.Equal(AlanTurleri.Ondalik, ates.Tur);
+        app.AyarYaz(ates.Anahtar, Cevir.Metin(Oku("38,5")));
+        Assert.Equal(38.5m, app.SektorAyarOndalik("ates_esigi", 0));
+    }
+
+    [Fact]
     public void KurulumVeEkranSenaryolariSayfalarinOkuduguAdlarlaGelir()
     {
         using (var yeni = Ortak.Yeni())

@@ -220,7 +220,7 @@ internal sealed class KayitEkrani : AnaPencere.Ekran
     // ═══════════════════ alan düzenleyicileri ═══════════════════
 
     /// <summary>Bir alanın düzenleyicisi: öğe (etiketli ya da tablo hücresi) ve girilen değeri okuyan işlev.</summary>
-    private sealed class Duzenleyici
+    internal sealed class Duzenleyici
     {
         private Duzenleyici(FrameworkElement oge, Func<object?> oku, bool salt, bool genis)
         {

@@ -11,7 +11,7 @@ public static partial class Ui
     public static MetinAlani Metin(string? etiket = null, string? deger = null, string? placeholder = null) => new(etiket, deger, placeholder);
 
     /// <summary>
-    /// Sayı alanı: basamak kadar ondalık; "," ve "." ondalık ayracı olarak okunur; odak kaybında min/max'a çekilir.
+    /// Sayı alanı: basamak kadar ondalık; yazılan Alan.SayiCoz ile okunur ("1.234,5", "38,5"); odak kaybında min/max'a çekilir.
     /// Boşken Deger null. zorunlu: etiketin yanında "*"; ipucu: kutunun ipucu; degisince: odak kaybında yeni değerle çağrılır.
     /// </summary>
     public static SayiAlani Sayi(string? etiket, decimal? deger, int basamak = 0, string? birim = null, bool zorunlu = false,
@@ -147,7 +147,7 @@ public class SayiAlani : GirdiAlani
     /// <summary>Girilen sayı (sınırlara çekilmiş, basamak kadar yuvarlanmış); boş ya da okunamazsa null.</summary>
     public decimal? Deger
     {
-        get => UiCizim.SayiCoz(Kutu.Text, out var d) ? Sinirla(d) : null;
+        get => CY.Veri.Alan.SayiCoz(Kutu.Text, out var d) ? Sinirla(d) : null;
         set => Kutu.Text = Yaz(value is decimal d ? Sinirla(d) : null);
     }
 

@@ -415,13 +415,7 @@ public static partial class Ui
 /// <summary>Ui'nin iç yardımcıları (Ui'ye konmaz: Ui "using static" ile içe alınıyor).</summary>
 internal static class UiCizim
 {
-    internal static readonly CultureInfo TrKultur = TurkceKultur();
-
-    private static CultureInfo TurkceKultur()
-    {
-        try { return CultureInfo.GetCultureInfo("tr-TR"); }
-        catch (CultureNotFoundException) { return CultureInfo.InvariantCulture; }
-    }
+    internal static readonly CultureInfo TrKultur = Tr.Kultur;
 
     internal static TextBlock Metin(string metin, double boyut, bool soluk, bool kalin, bool sar)
     {
@@ -548,24 +542,6 @@ internal static class UiCizim
                 ? new GridLength(y, GridUnitType.Star) : new GridLength(1, GridUnitType.Star);
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var p) && p >= 0
             ? new GridLength(p) : new GridLength(1, GridUnitType.Star);
-    }
-
-    /// <summary>"12,5", "12.5", "1.234,5", "1,234.5" → ondalık; son ayraç ondalık ayracıdır.</summary>
-    internal static bool SayiCoz(string? metin, out decimal sonuc)
-    {
-        sonuc = 0;
-        string s = new string((metin ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
-        if (s.Length == 0) return false;
-        int son = Math.Max(s.LastIndexOf(','), s.LastIndexOf('.'));
-        if (son >= 0)
-        {
-            bool ikisi = s.Contains(',') && s.Contains('.');
-            int ayni = s.Count(c => c == s[son]);
-            // Tek tür ayraç birden çok kez geçiyorsa (1.234.567) binlik ayracıdır.
-            if (!ikisi && ayni > 1) s = s.Replace(s[son].ToString(), "");
-            else s = s[..son].Replace(",", "").Replace(".", "") + "." + s[(son + 1)..];
-        }
-        return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out sonuc);
     }
 
     // ── paneller ──

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CY.Veri;
 
@@ -81,6 +82,14 @@ public static class Tr
     private static readonly NumberFormatInfo Sayi = new() { NumberDecimalSeparator = ",", NumberGroupSeparator = ".", NegativeSign = "-" };
     private static readonly string[] Aylar = { "Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık" };
     private static readonly string[] Gunler = { "Pazartesi", "Salı", "Çarşamba", "Perşembe", "Cuma", "Cumartesi", "Pazar" };
+    /// <summary>tr-TR (bulunmazsa değişmez kültür): Türkçe sıralama ve büyük/küçük harf.</summary>
+    public static readonly CultureInfo Kultur = TurkceKultur();
+
+    private static CultureInfo TurkceKultur()
+    {
+        try { return CultureInfo.GetCultureInfo("tr-TR"); }
+        catch (CultureNotFoundException) { return CultureInfo.InvariantCulture; }
+    }
 
     public static string Bugun() => Saat.Bugun.ToString("yyyy-MM-dd", Inv);
     public static string Simdi() => Saat.Simdi.ToString("yyyy-MM-dd HH:mm:ss", Inv);
@@ -196,5 +205,16 @@ public static class Alan
         if (s.Length == 0) return null;
         return DateTime.TryParseExact(s.Length > 10 && s[4] == '-' ? s[..10] : s, new[] { "yyyy-MM-dd", "dd.MM.yyyy", "d.M.yyyy", "dd/MM/yyyy" },
             CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null;
+    }
+
+    /// <summary>
+    /// Yazılan sayı: virgül ondalık ayracı, noktalar binlik ("1.234,50", "38,5", "19.500"); virgül yoksa ardından
+    /// tam üç rakam gelen nokta binlik, diğer nokta ondalık ayracıdır ("37.8").
+    /// </summary>
+    public static bool SayiCoz(string? metin, out decimal sonuc)
+    {
+        string s = new((metin ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray());
+        s = s.Contains(',') ? s.Replace(".", "").Replace(',', '.') : Regex.Replace(s, @"\.(?=\d{3}(?!\d))", "");
+        return decimal.TryParse(s, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out sonuc);
     }
 }

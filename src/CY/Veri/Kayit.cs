@@ -80,8 +80,8 @@ public sealed class Kosul : IEnumerable<KeyValuePair<string, object?>>
             object? v = deger is ":ay_basi" ? Tr.AyBasi() : deger;
             if (islec == "ara")
             {
-                parcalar.Add(s + " LIKE ?");
-                parametreler.Add("%" + Cevir.Metin(v) + "%");
+                parcalar.Add("TURKCE_ICERIR(" + s + ", ?)");
+                parametreler.Add(Cevir.Metin(v));
             }
             else if (v == null)
                 parcalar.Add(s + (islec == "!=" ? " IS NOT NULL" : " IS NULL"));

@@ -111,5 +111,7 @@ public sealed class AyarTanimi
 {
     public string Anahtar { get; set; } = "";
     public string Etiket { get; set; } = "";
+    /// <summary>metin; sayısal ayarlar para, ondalik ya da tam (ayarlar ekranı sayı alanı gösterir, değer kültürden bağımsız saklanır).</summary>
+    public string Tur { get; set; } = AlanTurleri.Metin;
     public string? Varsayilan { get; set; }
 }

@@ -71,7 +71,7 @@ public sealed class Uygulama : IDisposable
     {
         foreach (var t in Tanim.Tablolar.Values)
             Db.Sorgu("CREATE TABLE `" + t.Ad + "` (`id` INTEGER PRIMARY KEY AUTOINCREMENT" +
-                string.Concat(t.Gercek.Select(a => ", `" + a.Ad + "` " + (a.Tur == AlanTurleri.Ref ? "INTEGER" : AlanTurleri.Sayisal(a.Tur) ? "NUMERIC" : "TEXT"))) + ")");
+                string.Concat(t.Gercek.Select(a => ", `" + a.Ad + "` " + (a.Tur == AlanTurleri.Ref ? "INTEGER" : AlanTurleri.Sayisal(a.Tur) ? "NUMERIC" : a.Tur == AlanTurleri.Metin ? "TEXT COLLATE TURKCE" : "TEXT"))) + ")");
         Db.Sorgu("CREATE TABLE `kullanici` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `ad_soyad` TEXT, `eposta` TEXT UNIQUE, `sifre` TEXT, `rol` TEXT, `aktif` NUMERIC DEFAULT 1)");
         Db.Sorgu("CREATE TABLE `ayar` (`anahtar` TEXT PRIMARY KEY, `deger` TEXT)");
         Db.Sorgu("CREATE TABLE `islem_kaydi` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `zaman` TEXT, `kullanici_id` INTEGER, `islem` TEXT, `tablo` TEXT, `kayit_id` INTEGER, `aciklama` TEXT)");

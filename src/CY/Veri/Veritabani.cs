@@ -17,6 +17,10 @@ public sealed class Veritabani : IDisposable
     {
         _baglanti = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = yol, ForeignKeys = false }.ToString());
         _baglanti.Open();
+        // Metin sütunları Türkçe alfabeyle sıralanır (eşitlik yine birebir); "ara" Türkçe büyük/küçük harf ayırmadan arar.
+        _baglanti.CreateCollation("TURKCE", (a, b) => Tr.Kultur.CompareInfo.Compare(a, b) is var c && c != 0 ? c : string.CompareOrdinal(a, b));
+        _baglanti.CreateFunction("TURKCE_ICERIR", (object? metin, object? aranan)
+            => metin != null && Tr.Kultur.CompareInfo.IndexOf(Cevir.Metin(metin), Cevir.Metin(aranan), CompareOptions.IgnoreCase) >= 0, true);
     }
 
     public void Dispose() => _baglanti.Dispose();

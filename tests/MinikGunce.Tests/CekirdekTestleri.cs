@@ -92,7 +92,6 @@ public class CekirdekTestleri
         foreach (long s in new[] { s1, s2 }) app.Kaydet("cocuk", new Kayit { ["ad"] = "Ç", ["soyad"] = "S", ["sinif_id"] = s, ["kayit_durumu"] = "aktif" });
         long k = app.KullaniciOlustur("Zeynep", "Ogretmen@x.tr", "gizli123", "ogretmen");
         app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Zeynep", ["gorev"] = "ogretmen", ["sinif_id"] = s2, ["kullanici_id"] = k, ["aktif"] = 1 });
-        Assert.Throws<Hata>(() => app.KullaniciOlustur("Başka", "ogretmen@x.tr", "gizli123", "mutfak"));
         Assert.DoesNotContain("gizli123", app.Db.DegerMetin("SELECT `sifre` FROM `kullanici` WHERE `id` = ?", k));
         Assert.False(app.Giris("ogretmen@x.tr", "yanlis"));
         Assert.True(app.Giris("ogretmen@x.tr", "gizli123"));
@@ -101,6 +100,35 @@ public class CekirdekTestleri
         Assert.DoesNotContain("482915", app.KvkkMetin("cocuk_yakin", "pin", "482915"));
         var liste = app.Listele("cocuk", app.Davranis.ListeKosulu("cocuk", app));
         Assert.Equal(s2, liste.Single().Tam("sinif_id"));
+    }
+
+    [Fact]
+    public void EklenenKullaniciRoluyleGirerMenuRoleGoreGelir()
+    {
+        using var app = Ortak.Demo();
+        string? hata = null;
+        app.Bildirildi += (tur, metin) => hata = tur == "hata" ? metin : hata;
+        // Kullanıcılar ekranının eklemesi: KayitIslemleri.Dene içinde KullaniciOlustur.
+        Assert.True(KayitIslemleri.Dene(app, () => app.KullaniciOlustur("Gül Aşçı", "gul@demo.local", "asci123", "mutfak")));
+        Assert.False(KayitIslemleri.Dene(app, () => app.KullaniciOlustur("Başka", "GUL@demo.local", "baska123", "on_buro")));
+        Assert.Contains("e-posta", hata);
+        Assert.True(app.Giris("gul@demo.local", "asci123"));
+        Assert.Equal("mutfak", app.Kimlik.Rol);
+
+        (string[] Sayfalar, string[] Raporlar) Menu(string eposta)
+        {
+            Assert.True(app.Giris(eposta, Baslat.DemoSifre));
+            return (app.Davranis.Sayfalar.Keys.Where(a => app.Kimlik.Gorur(a, false)).ToArray(), app.Davranis.Raporlar.Keys.Where(a => app.Kimlik.Gorur(a, true)).ToArray());
+        }
+        var ogretmen = Menu("ogretmen@demo.local");
+        Assert.Equal(new[] { "kapi", "sinif-gunu" }, ogretmen.Sayfalar.Order());
+        Assert.Contains("devam", ogretmen.Raporlar);
+        Assert.DoesNotContain("alacak-yaslandirma", ogretmen.Raporlar);
+        var mutfak = Menu("mutfak@demo.local");
+        Assert.Empty(mutfak.Sayfalar);
+        Assert.Contains("alerji-matrisi", mutfak.Raporlar);
+        var mudur = Menu(Baslat.DemoEposta);
+        Assert.Equal((app.Davranis.Sayfalar.Count, app.Davranis.Raporlar.Count), (mudur.Sayfalar.Length, mudur.Raporlar.Length));
     }
 
     [Fact]

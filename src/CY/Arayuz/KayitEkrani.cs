@@ -39,6 +39,7 @@ internal sealed class KayitEkrani : AnaPencere.Ekran
     public override object? Ciz(Uygulama app)
     {
         var t = app.Tanim.Tablo(_tablo);
+        if (!app.Kimlik.Izin(_tablo, "oku")) return new SayfaIcerigi(Ui.Uyari("Rolünüz " + t.Etiket + " kayıtlarını görmeye izin vermiyor.", "uyari"), t.Etiket);
         Kayit k;
         if (_id is long id)
         {

@@ -42,31 +42,44 @@ public static class Pencereler
             MessageBox.Show("Veritabanı açılamadı: " + h.Message, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);
             return 1;
         }
-        var giris = GirisPenceresi(sektor, app, klasor, acilan =>
+        // Giriş penceresi; ana pencere "Oturumu kapat" ile kapanınca aynı veritabanında (demoda demo.db) yeniden açılır.
+        void GirisAc(Uygulama acik, bool demoda)
         {
-            var ana = new AnaPencere(sektor, acilan);
-            ana.Closed += (_, _) =>
+            var giris = GirisPenceresi(sektor, acik, klasor, demoda, (acilan, demo) =>
             {
-                acilan.Dispose();
+                var ana = new AnaPencere(sektor, acilan);
+                ana.Closed += (_, _) =>
+                {
+                    if (ana.OturumKapatildi)
+                    {
+                        acilan.Kimlik.Kullanici = null;
+                        GirisAc(acilan, demo);
+                        return;
+                    }
+                    acilan.Dispose();
+                    wpf.Shutdown(0);
+                };
+                wpf.MainWindow = ana;
+                ana.Show();
+            });
+            giris.Closed += (_, _) =>
+            {
+                if (wpf.MainWindow is AnaPencere) return;
+                acik.Dispose();
                 wpf.Shutdown(0);
             };
-            wpf.MainWindow = ana;
-            ana.Show();
-        });
-        giris.Closed += (_, _) =>
-        {
-            if (wpf.MainWindow is AnaPencere) return;
-            app.Dispose();
-            wpf.Shutdown(0);
-        };
-        giris.Show();
+            wpf.MainWindow = giris;
+            giris.Show();
+        }
+        GirisAc(app, false);
         return wpf.Run();
     }
 
     // ═══════════════════ kurulum ve giriş ═══════════════════
 
-    /// <summary>Solda marka, sağda ilk kurulum (kullanıcı yoksa) ya da giriş formu ve demo seçeneği.</summary>
-    private static Window GirisPenceresi(ArayuzSektoru sektor, Uygulama app, string klasor, Action<Uygulama> acildi)
+    /// <summary>Solda marka, sağda ilk kurulum (kullanıcı yoksa) ya da giriş formu ve demo seçeneği (demodayken yok).</summary>
+    /// <param name="acildi">Oturum açılan uygulama ve demo mu.</param>
+    private static Window GirisPenceresi(ArayuzSektoru sektor, Uygulama app, string klasor, bool demoda, Action<Uygulama, bool> acildi)
     {
         var m = sektor.Marka;
         var w = new Window
@@ -109,9 +122,9 @@ public static class Pencereler
         var mesaj = new ContentControl();
         void HataGoster(string metin) => mesaj.Content = Ui.Uyari(metin, "hata");
         Action birincil;
-        void Ac(Uygulama acilan)
+        void Ac(Uygulama acilan, bool demo)
         {
-            acildi(acilan);
+            acildi(acilan, demo);
             w.Close();
         }
         var form = Ui.Dikey(14);
@@ -129,7 +142,7 @@ public static class Pencereler
                 {
                     if (sifre.Deger != tekrar.Deger) throw new Hata("Şifreler aynı değil.");
                     Baslat.Kurulum(app, firma.Deger, ad.Deger, eposta.Deger, sifre.Deger);
-                    Ac(app);
+                    Ac(app, demoda);
                 }
                 catch (Hata h) { HataGoster(h.Message); }
             };
@@ -145,7 +158,7 @@ public static class Pencereler
             var sifre = Ui.Sifre("Şifre");
             birincil = () =>
             {
-                if (app.Giris(eposta.Deger, sifre.Deger)) Ac(app);
+                if (app.Giris(eposta.Deger, sifre.Deger)) Ac(app, demoda);
                 else HataGoster("E-posta ya da şifre hatalı.");
             };
             form.Children.Add(Ui.Baslik("Giriş", 1));
@@ -167,19 +180,22 @@ public static class Pencereler
                 Directory.CreateDirectory(demoKlasor);
                 var demo = Baslat.DemoAc(sektor, Path.Combine(klasor, "demo.db"), demoKlasor);
                 app.Dispose();
-                Ac(demo);
+                Ac(demo, true);
             }
             catch (Exception h) { HataGoster("Demo açılamadı: " + AnaPencere.HataMetni(h)); }
             finally { w.Cursor = null; }
         }
-        var ayrac = new Border { Height = 1, Margin = new Thickness(0, 10, 0, 0) };
-        ayrac.SetResourceReference(Border.BackgroundProperty, "LineBrush");
-        form.Children.Add(ayrac);
-        form.Children.Add(Ui.Kalin("Önce denemek ister misiniz?"));
-        form.Children.Add(Ui.Yazi("Demo, örnek verilerle (" + sektor.DemoFirmaAdi + ") kendi veritabanında açılır; gerçek kayıtlarınıza dokunmaz ve her açılışta yeniden kurulur.", true, 12.5, false, true));
-        var demoDugme = Ui.Buton("Demoyu aç", "ikincil", "demo", Demo);
-        demoDugme.HorizontalAlignment = HorizontalAlignment.Left;
-        form.Children.Add(demoDugme);
+        if (!demoda)
+        {
+            var ayrac = new Border { Height = 1, Margin = new Thickness(0, 10, 0, 0) };
+            ayrac.SetResourceReference(Border.BackgroundProperty, "LineBrush");
+            form.Children.Add(ayrac);
+            form.Children.Add(Ui.Kalin("Önce denemek ister misiniz?"));
+            form.Children.Add(Ui.Yazi("Demo, örnek verilerle (" + sektor.DemoFirmaAdi + ") kendi veritabanında açılır; gerçek kayıtlarınıza dokunmaz ve her açılışta yeniden kurulur.", true, 12.5, false, true));
+            var demoDugme = Ui.Buton("Demoyu aç", "ikincil", "demo", Demo);
+            demoDugme.HorizontalAlignment = HorizontalAlignment.Left;
+            form.Children.Add(demoDugme);
+        }
         form.MaxWidth = 400;
         form.Margin = new Thickness(48, 32, 48, 32);
         form.VerticalAlignment = VerticalAlignment.Center;

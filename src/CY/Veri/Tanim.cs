@@ -9,8 +9,8 @@ public sealed class SektorTanimi
 {
     public Dictionary<string, TabloTanimi> Tablolar { get; set; } = new();
     public Dictionary<string, RolTanimi> Roller { get; set; } = new();
-    public Dictionary<string, string> Sayfalar { get; set; } = new();
-    public Dictionary<string, string> Raporlar { get; set; } = new();
+    public Dictionary<string, SayfaTanimi> Sayfalar { get; set; } = new();
+    public Dictionary<string, SayfaTanimi> Raporlar { get; set; } = new();
     public Dictionary<string, string> Pano { get; set; } = new();
     public List<AyarTanimi> Ayarlar { get; set; } = new();
 
@@ -95,6 +95,13 @@ public sealed class IslemTanimi
     /// <summary>Yazdırılacak belge (d.BelgeYaz adı).</summary>
     public string? Belge { get; set; }
     public string? Ikon { get; set; }
+}
+
+/// <summary>Sayfa ya da rapor: menüdeki adı ve dayandığı tablo (menüde yalnız o tabloyu okuyabilene gösterilir).</summary>
+public sealed class SayfaTanimi
+{
+    public string Etiket { get; set; } = "";
+    public string? Tablo { get; set; }
 }
 
 public sealed class RolTanimi

@@ -27,6 +27,10 @@ public sealed class Kimlik
         var liste = yetki == "yaz" ? r.Yaz : r.Oku;
         return liste.Contains("*") || liste.Contains(tablo);
     }
+
+    /// <summary>Menüde sayfa ya da rapor: tanımda yanında adı geçen tabloyu okuyabilen role gösterilir.</summary>
+    public bool Gorur(string ad, bool rapor)
+        => !(rapor ? _tanim.Raporlar : _tanim.Sayfalar).TryGetValue(ad, out var s) || s.Tablo == null || Izin(s.Tablo, "oku");
 }
 
 /// <summary>Uygulamanın veri çekirdeği: tanım, davranışlar, veritabanı ve oturum.</summary>

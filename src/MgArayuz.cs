@@ -332,7 +332,7 @@ namespace MinikGunce
             {
                 Ui.IkiSatir(x.Cocuk.Metin("ad") + " " + x.Cocuk.Metin("soyad"),
                     Cevir.Bos(x.Cocuk["sinif_id"]) ? "—" : app.GorunumAdi("sinif", x.Cocuk.Tam("sinif_id"))),
-                AlerjiRozetleri(string.Join(",", x.Ortak), "kirmizi"),
+                AlerjiRozetleri(string.Join(",", x.Ortak), "kirmizi", Mg.AlerjenAdi),
                 Mg.S(x.Cocuk["diyet_notu"]),
             }).ToList();
             return Ui.Bolum("Mutfak diyet listesi", Ui.Dikey(10,

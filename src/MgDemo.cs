@@ -405,7 +405,7 @@ public static class MgDemo
             ["ilk_taksit_tarihi"] = dy(bugun, 30).Substring(0, 8) + "05",
             ["odeme_gunu"] = 5,
             ["durum"] = "taslak",
-        }, null, Ecekle("tam_gun", Mg.KistAy(dy(bugun, 14), bd, bit, 0.5m), false), s);
+        }, null, Ecekle("tam_gun", Mg.KistAy(dy(bugun, 14), bd, bit, yarim), false), s);
 
         // ---------- Tahsilatlar (vadesi gelen taksitler ödenmiş) ------------
         foreach (var ct in cocuklar)

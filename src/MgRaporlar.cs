@@ -447,7 +447,7 @@ public static class MgRaporlar
                     Tr.TarihBicim(tarih) + " " + Tr.GunAdi(Tr.IsoGun(Mg.TarihNesnesi(tarih))),
                     Tr.Kisalt(menu, 60),
                     cakisma.Cocuk.Metin("ad") + " " + cakisma.Cocuk.Metin("soyad"),
-                    MgArayuz.AlerjiRozetleri(string.Join(",", cakisma.Ortak), "kirmizi"),
+                    MgArayuz.AlerjiRozetleri(string.Join(",", cakisma.Ortak), "kirmizi", Mg.AlerjenAdi),
                 });
             }
         }

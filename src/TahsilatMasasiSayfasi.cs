@@ -405,7 +405,7 @@ namespace MinikGunce
                         : (faturaUnvani.Length > 0 ? faturaUnvani : (v?.Metin("ad_soyad") ?? "")),
                     isveren
                         ? v.Metin("isveren_vkn")
-                        : (faturaVkn.Length > 0 ? faturaVkn : (v?.Metin("tckn") ?? "")),
+                        : (faturaUnvani.Length > 0 ? faturaVkn : (v?.Metin("tckn") ?? "")),
                     isveren ? "Evet" : "Hayır", // İşveren kreş yardımı alan velilerde faturanın alıcısı işverendir (belge 63)
                     v?.Metin("ad_soyad") ?? "",
                     Cevir.Bos(t["cocuk_id"]) ? "" : app.GorunumAdi("cocuk", t.Tam("cocuk_id")),

@@ -238,7 +238,7 @@ public static class KapiSayfasi {
         long fSinif = CY.Veri.Cevir.SayisalMi(sk) ? CY.Veri.Cevir.Tam(sk) : 0;
         var k2 = new CY.Veri.Kosul { ["kayit_durumu"] = "aktif" } + erisim;
         // The class filter applies only to users who can see all classes. Restricted users are
-        // already limited by erisim, and the picker is hidden from them at 226.
+        // already limited by erisim, and the picker is hidden from them below.
         if (fSinif != 0 && erisim.Bos) k2["sinif_id"] = fSinif;
         if (q.Length > 0) k2["ad ara"] = q;
         var cocuklar = app.Listele("cocuk", k2, "ad ASC, soyad ASC");

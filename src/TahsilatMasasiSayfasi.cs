@@ -10,7 +10,7 @@ using CY.Veri;
 namespace MinikGunce
 {
     /// <summary>
-    /// Tahsilat masası — belge 54 §10.9: vadesi geçenler, geç alma onayı, toplu ek ücret, fatura taslağı (Excel).
+    /// Tahsilat masası: vadesi geçenler, geç alma onayı, toplu ek ücret, fatura taslağı (Excel).
     /// </summary>
     public static class TahsilatMasasiSayfasi
     {
@@ -406,7 +406,7 @@ namespace MinikGunce
                     isveren
                         ? v.Metin("isveren_vkn")
                         : (faturaUnvani.Length > 0 ? faturaVkn : (v?.Metin("tckn") ?? "")),
-                    isveren ? "Evet" : "Hayır", // İşveren kreş yardımı alan velilerde faturanın alıcısı işverendir (belge 63)
+                    isveren ? "Evet" : "Hayır", // İşveren kreş yardımı alan velilerde faturanın alıcısı işverendir
                     v?.Metin("ad_soyad") ?? "",
                     Cevir.Bos(t["cocuk_id"]) ? "" : app.GorunumAdi("cocuk", t.Tam("cocuk_id")),
                     "Okul öncesi eğitim ve bakım hizmeti — " + t.Metin("aciklama"),

@@ -36,7 +36,7 @@ public static class Mg
     /// </summary>
     public static string? Hm(object? saat) { var m = SaatDeseni.Match(S(saat)); if (!m.Success) return null; int h = int.Parse(m.Groups[1].Value, Inv), d = int.Parse(m.Groups[2].Value, Inv); return h >= 24 || d >= 60 ? null : h.ToString("00", Inv) + ":" + d.ToString("00", Inv); }
     public static int? Dk(object? saat) { var h = Hm(saat); return h == null ? null : int.Parse(h[..2], Inv) * 60 + int.Parse(h[3..], Inv); }
-    public static string SimdiSaat() => Saat.Simdi.ToString("HH:mm", CultureInfo.InvariantCulture);
+    public static string SimdiSaat() => Saat.Simdi.ToString("HH:mm", Inv);
     public static string AyarSaat(Uygulama app, string anahtar, string varsayilan) => Hm(app.SektorAyar(anahtar, varsayilan)) ?? varsayilan;
     /// <summary>
     /// The school year starts on 1 August. Before August it belongs to the previous year.

@@ -40,8 +40,7 @@ public static class MgDemo
 
     public static void Yukle(Uygulama app)
     {
-        var b = Mg.Donem(app);
-        string bd = b.Item1, bit = b.Item2;
+        var (bd, bit) = Mg.Donem(app);
         string e = Mg.EgitimYili(app);
         var s = KaydetSecenek.SessizSecenek;
         string bugun = Tr.Bugun();
@@ -413,12 +412,12 @@ public static class MgDemo
             long cid = cocukId[ct.Ad];
             // The payer comes from the contract, so payments go to the same parent the contract
             // bills.
-            long vid = app.Db.DegerTam("SELECT `veli_id` FROM `sozlesme` WHERE `id` = ?", sozId[ct.Ad])!;
+            long vid = app.Db.DegerTam("SELECT `veli_id` FROM `sozlesme` WHERE `id` = ?", sozId[ct.Ad]);
             // Only instalments already due today or earlier are paid. Future ones stay open.
             var taksitler = app.Listele("taksit", new Kosul { ["sozlesme_id"] = sozId[ct.Ad], ["vade_tarihi <="] = bugun }, "vade_tarihi ASC");
             foreach (var t in taksitler)
             {
-                string vade = Mg.Gun(t["vade_tarihi"])!;
+                string vade = Mg.Gun(t["vade_tarihi"]);
                 // Bilerek "taksit" türünden bazıları geciktirilir
                 if (ct.Ek.ContainsKey("gecikir") && t.Metin("tur") == "taksit" && string.CompareOrdinal(vade, dy(bugun, -40)) > 0) continue;
                 decimal tutar = t.Ondalik("tutar");
@@ -630,14 +629,14 @@ public static class MgDemo
                     ["ikindi"] = Ogun(),
                     ["uyku_bas"] = bas,
                     ["uyku_bit"] = "14:" + N2(Demo.Sayi(0, 40)),
-                    ["uyku_kontrolleri"] = bez ? "13:00; 13:15; 13:30; 13:45; 14:00" : (string?)null!,
+                    ["uyku_kontrolleri"] = bez ? "13:00; 13:15; 13:30; 13:45; 14:00" : null,
                     ["bez_sayisi"] = bez ? Demo.Sayi(3, 5) : 0,
                     ["tuvalet_sayisi"] = bez ? 0 : Demo.Sayi(2, 4),
-                    ["biberon_ml"] = bez ? Demo.Sayi(150, 300) : (object?)null!,
+                    ["biberon_ml"] = bez ? Demo.Sayi(150, 300) : null,
                     ["ruh_hali"] = Demo.Sec(new[] { "neseli", "neseli", "sakin", "yorgun", "huysuz" }),
                     ["etkinlik"] = Demo.Sec(etkinlikler),
-                    ["ihtiyac"] = Demo.Olasilik(20) ? Demo.Sec(new[] { "Bez", "Yedek kıyafet", "Islak mendil" }) : (string?)null!,
-                    ["ogretmen_notu"] = Demo.Olasilik(30) ? "Arkadaşlarıyla çok uyumlu oynadı." : (string?)null!,
+                    ["ihtiyac"] = Demo.Olasilik(20) ? Demo.Sec(new[] { "Bez", "Yedek kıyafet", "Islak mendil" }) : null,
+                    ["ogretmen_notu"] = Demo.Olasilik(30) ? "Arkadaşlarıyla çok uyumlu oynadı." : null,
                     ["durum"] = "yayinlandi",
                     // Geçmiş günlerin günlükleri akşam yayımlanmış
                     ["yayin_zamani"] = g + " 17:" + N2(Demo.Sayi(10, 50)) + ":00",

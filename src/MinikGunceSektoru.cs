@@ -135,7 +135,7 @@ public sealed class MinikGunceSektoru : ArayuzSektoru
         });
         // Action 0 on a child is only offered while the enrollment is active.
         d.IslemKosulu("cocuk", 0, (k, app) => k.Metin("kayit_durumu") == "aktif");
-        d.SatirRengi("cocuk", (k, _app) => k.Metin("kayit_durumu") == "bekleme_listesi" ? "sari"
+        d.SatirRengi("cocuk", (k, _) => k.Metin("kayit_durumu") == "bekleme_listesi" ? "sari"
             : k.Metin("kayit_durumu") is "ayrildi" or "mezun" ? "gri" : null);
 
         // ------------------------ sozlesme -------------------------------
@@ -203,7 +203,7 @@ public sealed class MinikGunceSektoru : ArayuzSektoru
         d.KaydetSonra("yoklama", (y, eski, app, _) => Mg.YoklamaSonra(y, eski, app));
         d.SilOnce("yoklama", (y, app) => Mg.YoklamaSil(y, app));
         d.ListeKosul("yoklama", SinifKosulu);
-        d.SatirRengi("yoklama", (k, _app) => k.Metin("durum") == "gelmedi" && Cevir.Bos(k["veli_bildirdi"]) ? "kirmizi"
+        d.SatirRengi("yoklama", (k, _) => k.Metin("durum") == "gelmedi" && Cevir.Bos(k["veli_bildirdi"]) ? "kirmizi"
             : k.Ondalik("gec_ucret") > 0 ? "sari" : null);
 
         // ------------------------ gunluk_rapor ---------------------------

@@ -30,10 +30,10 @@ namespace MinikGunce
 
             var aksiyonlar = new UIElement[]
             {
-                Ui.Buton("Fatura taslağı (Excel) — bu ay", "hayalet", "indir", new Action(() =>
-                    FaturaTaslagi(app, Saat.Simdi.ToString("yyyy-MM", Inv))),
+                Ui.Buton("Fatura taslağı (Excel) — bu ay", "hayalet", "indir", () =>
+                    FaturaTaslagi(app, Saat.Simdi.ToString("yyyy-MM", Inv)),
                     "Bu ay vadesi gelen taksitler; işveren kreş yardımı alanlarda alıcı işverendir"),
-                Ui.Buton("Tahsilat al", "ana", "para", new Action(() => { Gezgin.YeniKayit("tahsilat", null); }), null),
+                Ui.Buton("Tahsilat al", "ana", "para", () => { Gezgin.YeniKayit("tahsilat", null); }, null),
             };
 
             if (sekme == "gec-alma")
@@ -73,18 +73,18 @@ namespace MinikGunce
                 if (wa != null)
                 {
                     eylemler.Add(Ui.Buton("WhatsApp", "ikincil", "whatsapp",
-                        new Action(() => Ileti.Baglanti(wa)), null));
+                        () => Ileti.Baglanti(wa), null));
                 }
                 // The debt is rounded to two decimals before it pre-fills the payment form, so the
                 // form does not receive the raw SUM precision.
                 decimal kals = Mg.Yuvarla(borc, 2);
                 eylemler.Add(Ui.Buton("Tahsilat", "hayalet", "para",
-                    new Action(() => Gezgin.YeniKayit("tahsilat", new { veli_id = vid, tutar = kals })), null));
+                    () => Gezgin.YeniKayit("tahsilat", new { veli_id = vid, tutar = kals }), null));
 
                 kayitlar.Add(new object[]
                 {
                     kutu,
-                    Ui.Baglanti(veli.Metin("ad_soyad"), new Action(() => Gezgin.Ac("veli", vid))),
+                    Ui.Baglanti(veli.Metin("ad_soyad"), () => Gezgin.Ac("veli", vid)),
                     Tr.TelefonBicim(veli.MetinVeyaNull("telefon")),
                     r.Tam("adet").ToString(Inv),
                     Ui.Rozet(gun.ToString(Inv) + " gün", gun > 60 ? "kirmizi" : gun > 30 ? "turuncu" : "sari", true),
@@ -105,13 +105,13 @@ namespace MinikGunce
             UIElement hatirlatma = null;
             if (kayitlar.Count > 0)
             {
-                hatirlatma = Ui.Buton("Seçilenlere hatırlatıldı işaretle", "ikincil", "tik", new Action(() =>
+                hatirlatma = Ui.Buton("Seçilenlere hatırlatıldı işaretle", "ikincil", "tik", () =>
                 {
                     // The selection is read when the button is clicked, not when the page is
                     // drawn. Each box's Tag holds the parent id as a long, and the cast relies on
                     // that.
                     var veliler = velioSecim.Where(k => k.IsChecked == true).Select(k => (long)k.Tag).ToList();
-                    if (!KayitIslemleri.Dene(app, new Action(() =>
+                    if (!KayitIslemleri.Dene(app, () =>
                     {
                         // The empty-selection check runs inside Dene so the Hata reaches the user
                         // as a message, not as an unhandled exception.
@@ -129,11 +129,11 @@ namespace MinikGunce
                             app.KayitEkle("hatirlatma", "veli", v, "Gecikme hatırlatması gönderildi");
                         }
                         app.Bildir("basari", veliler.Count.ToString(Inv) + " veli için hatırlatma işlendi.");
-                    })))
+                    }))
                         return;
                     KayitIslemleri.Duyur("taksit");
                     SekmeGec("geciken");
-                }), null);
+                }, null);
             }
 
             var tablo = Ui.Tablo(new[]
@@ -206,8 +206,8 @@ namespace MinikGunce
             UIElement onayAksiyonu = null;
             if (satirlar.Count > 0)
                 onayAksiyonu = app.Kimlik.Yonetici
-                    ? (UIElement)Ui.Yatay(8, Ui.Buton("Seçilenleri onayla", "basari", "onay", new Action(() => GecIslem("onayla")), null),
-                        Ui.Buton("Seçilenleri iptal et", "tehlike", "kapat", new Action(() => GecIslem("iptal")), null))
+                    ? (UIElement)Ui.Yatay(8, Ui.Buton("Seçilenleri onayla", "basari", "onay", () => GecIslem("onayla"), null),
+                        Ui.Buton("Seçilenleri iptal et", "tehlike", "kapat", () => GecIslem("iptal"), null))
                     : Ui.Yazi("Onay ve iptal yalnızca müdür ekranında.", true, 13);
 
             var tablo = Ui.Tablo(new[]
@@ -231,7 +231,7 @@ namespace MinikGunce
 
             void GecIslem(string islem)
             {
-                if (!KayitIslemleri.Dene(app, new Action(() =>
+                if (!KayitIslemleri.Dene(app, () =>
                 {
                     // The manager check is repeated here even though non-managers never see the
                     // buttons. The role is evaluated at click time, not at draw time.
@@ -239,7 +239,7 @@ namespace MinikGunce
                     var ids = secimler.Where(s => s.IsChecked == true).Select(s => (long)s.Tag).ToList();
                     if (ids.Count == 0) throw new Hata("Ücret seçin.");
                     int n = 0;
-                    app.Db.Islem(new Action(() =>
+                    app.Db.Islem(() =>
                     {
                         foreach (long id in ids)
                         {
@@ -254,9 +254,9 @@ namespace MinikGunce
                             app.Kaydet("taksit", new Kayit { ["durum"] = islem == "onayla" ? "acik" : "iptal" }, id, null, KaydetSecenek.SessizSecenek);
                             n++;
                         }
-                    }));
+                    });
                     app.Bildir("basari", n.ToString(Inv) + " ücret " + (islem == "onayla" ? "onaylandı ve veli carisine yazıldı." : "iptal edildi."));
-                })))
+                }))
                     return;
                 KayitIslemleri.Duyur("taksit");
                 SekmeGec("gec-alma");
@@ -289,12 +289,11 @@ namespace MinikGunce
             var hiziliaksiyon = new WrapPanel();
             foreach (var o in new[] { "Gezi ücreti", "Kitap seti", "Yıl sonu gösterisi kostümü", "Fotoğraf albümü" })
             {
-                var x = o;
-                var d = Ui.Buton(x, "hayalet", null, new Action(() => { aciklama.Deger = x; }), null);
+                var d = Ui.Buton(o, "hayalet", null, () => { aciklama.Deger = o; }, null);
                 d.Margin = new Thickness(0, 0, 6, 0);
                 hiziliaksiyon.Children.Add(d);
             }
-            var tahakkuk = Ui.Buton("Ek ücreti tahakkuk ettir", "ana", "ekle", new Action(() =>
+            var tahakkuk = Ui.Buton("Ek ücreti tahakkuk ettir", "ana", "ekle", () =>
             {
                 // With no due date picked, the instalment falls due today, so it counts as overdue
                 // from tomorrow.
@@ -303,7 +302,7 @@ namespace MinikGunce
                 var simaId = Mg.S(hedef.SeciliDeger);
                 int n = 0;
                 int atlanan = 0;
-                if (!KayitIslemleri.Dene(app, new Action(() =>
+                if (!KayitIslemleri.Dene(app, () =>
                 {
                     // The amount is per child and VAT-inclusive. Zero, negative or missing amounts
                     // are rejected, and a null amount was already turned into 0 above.
@@ -313,7 +312,7 @@ namespace MinikGunce
                     // or a non-numeric value means all active children in the institution.
                     if (Cevir.SayisalMi(simaId) && Cevir.Tam(simaId) != 0) kosul["sinif_id"] = Cevir.Tam(simaId);
                     var veliler = new List<long>();
-                    app.Db.Islem(new Action(() =>
+                    app.Db.Islem(() =>
                     {
                         // Deferral is switched on for the bulk insert and always switched off in
                         // the finally block. An exception from Kaydet therefore cannot leave it on
@@ -346,8 +345,8 @@ namespace MinikGunce
                         finally { Mg.Ertele(false); }
                         // Velilerin (birden çok çocuğuna yazılsa bile tek kez) toplam bakiyesinden tahsilatlara dağıt.
                         foreach (long vv in veliler) Mg.VeliDagit(app, vv);
-                    }));
-                })))
+                    });
+                }))
                     return;
                 // Listeners are notified, and the user is taken to the list, only when Dene
                 // reports success. A failed transaction leaves the form as it was.
@@ -356,7 +355,7 @@ namespace MinikGunce
                                      Tr.ParaBicim(tt, "₺") + ") tahakkuk etti." +
                     (atlanan > 0 ? " " + atlanan.ToString(Inv) + " çocukta ödeme sorumlusu olmadığı için atlandı." : ""));
                 Gezgin.Liste("taksit", new { tur = "ek_ucret" });
-            }), null);
+            }, null);
             tahakkuk.HorizontalAlignment = HorizontalAlignment.Left;
 
             var govde = Ui.Dikey(16, sekmeler, Ui.Kart(Ui.Dikey(12,

@@ -56,7 +56,7 @@ public static class UcretHesaplaSayfasi
 
         // Ara dönem kaydında aylık kalemler kalan aylar üzerinden kıstlanır.
         // Kayıt ve materyal sabittir, kıstlanmaz.
-        decimal aylarIddia = Mg.KistAy(baslangic, donemBas, donemBit, app.SektorAyarOndalik("yarim_ay_orani", new decimal(5, 0, 0, false, 1)));
+        decimal aylarIddia = Mg.KistAy(baslangic, donemBas, donemBit, app.SektorAyarOndalik("yarim_ay_orani", 0.5m));
         // Dates are compared as ordinal strings, which relies on the yyyy-MM-dd form; any start
         // after the term start counts as mid-term even if the month count comes out full.
         bool kistVar = string.CompareOrdinal(baslangic, donemBas) > 0;

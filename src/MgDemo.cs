@@ -31,7 +31,7 @@ public static class MgDemo
     /// <summary>
     /// Adds n days to a date given as text. A negative n goes back in time.
     /// </summary>
-    internal static string dy(string t, int n) =>
+    internal static string GunEkle(string t, int n) =>
         Tr.TarihEkle(t, n, "day");
 
     sealed record CocukTanim(
@@ -61,27 +61,25 @@ public static class MgDemo
             ("yildiz","Yıldızlar","meb_anaokulu", 61, 72, 18, 10, (0, "2. kat anasınıfı")),
         };
         var sinifId = new Dictionary<string, long>();
-        // The tuple fields unpack in order: key, name, unit, min months, max months, capacity,
-        // ratio, then (infant flag, room).
-        foreach (var (k, ad, k3, an, ax, ka, om, rest) in sinif)
+        foreach (var (k, ad, birim, yasMin, yasMax, kapasite, oran, (bebek, derslik)) in sinif)
             sinifId[k] = app.Kaydet("sinif", new Kayit
             {
                 ["ad"] = ad,
-                ["kurum_birimi"] = k3,
+                ["kurum_birimi"] = birim,
                 ["egitim_yili"] = e,
-                ["yas_min_ay"] = an,
-                ["yas_max_ay"] = ax,
-                ["kapasite"] = ka,
-                ["max_oran"] = om,
-                ["bebek_sinifi"] = rest.Item1,
+                ["yas_min_ay"] = yasMin,
+                ["yas_max_ay"] = yasMax,
+                ["kapasite"] = kapasite,
+                ["max_oran"] = oran,
+                ["bebek_sinifi"] = bebek,
                 ["uyku_kontrol_dk"] = 15,
-                ["derslik"] = rest.Item2,
+                ["derslik"] = derslik,
                 ["oturum"] = "tam_gun",
                 ["aktif"] = 1,
             }, null, null, s);
 
         // ---- Personel -------------------------------------------------------
-        foreach (var (ad, gorev, k, kul, hastalik, ilk) in new[]
+        foreach (var (ad, gorev, k, kullanici, saglikRaporu, ilkYardim) in new[]
         {
             ("Ayten Yıldırım", "mudur", (string?)null, (long?)null, 220, 400),
             ("Zeynep Arslan", "ogretmen", "papatya", (long?)kOgret, 25, 300),
@@ -100,14 +98,14 @@ public static class MgDemo
                 ["ad_soyad"] = ad,
                 ["gorev"] = gorev,
                 ["sinif_id"] = k is null ? null : sinifId[k],
-                ["kullanici_id"] = kul,
+                ["kullanici_id"] = kullanici,
                 ["telefon"] = Demo.Telefon(),
                 ["tckn"] = Demo.Tckn(),
-                ["ise_giris"] = dy(bugun, -(int)Demo.Sayi(200, 2400)),
-                ["saglik_raporu_bitis"] = dy(bugun, hastalik), // <0 → süresi dolmuş
-                ["ilk_yardim_bitis"] = dy(bugun, ilk),
-                ["hijyen_bitis"] = dy(bugun, gorev == "mutfak" ? 22 : (int)Demo.Sayi(60, 500)),
-                ["adli_sicil_tarihi"] = dy(bugun, -(int)Demo.Sayi(30, 700)),
+                ["ise_giris"] = GunEkle(bugun, -(int)Demo.Sayi(200, 2400)),
+                ["saglik_raporu_bitis"] = GunEkle(bugun, saglikRaporu), // <0 → süresi dolmuş
+                ["ilk_yardim_bitis"] = GunEkle(bugun, ilkYardim),
+                ["hijyen_bitis"] = GunEkle(bugun, gorev == "mutfak" ? 22 : (int)Demo.Sayi(60, 500)),
+                ["adli_sicil_tarihi"] = GunEkle(bugun, -(int)Demo.Sayi(30, 700)),
                 ["calisma_onayi"] = 1,
                 ["aktif"] = 1,
             };
@@ -115,8 +113,8 @@ public static class MgDemo
             // the leave.
             if (ad == "Derya Kurt")
             {
-                p["izin_bas"] = dy(bugun, -1);
-                p["izin_bit"] = dy(bugun, 2);
+                p["izin_bas"] = GunEkle(bugun, -1);
+                p["izin_bit"] = GunEkle(bugun, 2);
                 p["izin_turu"] = "rapor";
             }
             app.Kaydet("personel", p, null, null, s);
@@ -142,7 +140,7 @@ public static class MgDemo
             c["tckn"] = Demo.Tckn();
             c["meslek"] = Demo.Sec(meslekler);
             c["adres"] = Demo.Sec(mahalle) + " Mah. " + Demo.Sayi(1, 60).ToString(Inv) + ". Sok. No:" + Demo.Sayi(1, 40).ToString(Inv) + " Nilüfer / Bursa";
-            c["kvkk_aydinlatma_tarihi"] = dy(bugun, -(int)Demo.Sayi(40, 120));
+            c["kvkk_aydinlatma_tarihi"] = GunEkle(bugun, -(int)Demo.Sayi(40, 120));
             c["acik_riza"] = 1;
             c["ticari_ileti_izni"] = Demo.Olasilik(40) ? 1 : 0;
             return veliId[ad] = app.Kaydet("veli", c, null, null, s);
@@ -282,13 +280,13 @@ public static class MgDemo
                 ["diyet_notu"] = ct.Alerji.Length > 0 && diyetAciklama.TryGetValue(ct.Alerji.Split(',')[0], out var dn) ? dn : null,
                 ["kronik_durum"] = ct.Ad == "Atlas" ? "Hafif astım — efor sonrası inhaler (çantasında)" : null,
                 ["kan_grubu"] = Demo.Sec(new[] { "ap", "0p", "bp", "abp", "an", "bilinmiyor" }),
-                ["saglik_raporu_tarihi"] = dy(bugun, (i % 6 == 0) ? -350 : -(int)Demo.Sayi(40, 300)),
+                ["saglik_raporu_tarihi"] = GunEkle(bugun, (i % 6 == 0) ? -350 : -(int)Demo.Sayi(40, 300)),
                 ["doktor_telefon"] = Demo.SabitTelefon("224"),
                 ["fotograf_izni"] = ct.Ad != "Asya" && ct.Ad != "Eymen" ? 1 : 0,
                 ["gezi_izni"] = 1,
-                ["kvkk_riza_tarihi"] = dy(bd, -(int)Demo.Sayi(10, 70)),
+                ["kvkk_riza_tarihi"] = GunEkle(bd, -(int)Demo.Sayi(10, 70)),
                 ["aday_kaynak"] = Demo.Sec(kaynaklar),
-                ["kayit_tarihi"] = dy(bd, -(int)Demo.Sayi(15, 90)),
+                ["kayit_tarihi"] = GunEkle(bd, -(int)Demo.Sayi(15, 90)),
                 ["e_okul_kayitli"] = ct.Sinif == "yildiz" ? 1 : 0,
                 ["e_okul_no"] = ct.Sinif == "yildiz" ? Demo.Sayi(1000, 9999).ToString(Inv) : null,
             }, null, yakinlar, s);
@@ -305,8 +303,8 @@ public static class MgDemo
             ["dogum_tarihi"] = Mg.TarihMetni(v.AddMonths(-40)),
             ["kayit_durumu"] = "aday",
             ["aday_kaynak"] = "instagram",
-            ["tanitim_ziyaret_tarihi"] = dy(bugun, 2),
-            ["istenen_baslangic"] = dy(bugun, 20),
+            ["tanitim_ziyaret_tarihi"] = GunEkle(bugun, 2),
+            ["istenen_baslangic"] = GunEkle(bugun, 20),
             ["notlar"] = "Annesi çalışıyor; tam gün ve servis istiyor.",
         }, null, new[]
         {
@@ -321,8 +319,8 @@ public static class MgDemo
             ["kayit_durumu"] = "bekleme_listesi",
             ["sinif_id"] = sinifId["minik"],
             ["aday_kaynak"] = "tavsiye",
-            ["tanitim_ziyaret_tarihi"] = dy(bugun, -12),
-            ["istenen_baslangic"] = dy(bugun, 45),
+            ["tanitim_ziyaret_tarihi"] = GunEkle(bugun, -12),
+            ["istenen_baslangic"] = GunEkle(bugun, 45),
         }, null, new[]
         {
             new Kayit { ["veli_id"] = Veli("Ayşe Şen"), ["yakinlik"] = "anne", ["teslim"] = "yetkili", ["acil_kisi"] = 1, ["odeme_sorumlusu"] = 1 },
@@ -336,8 +334,8 @@ public static class MgDemo
             ["kayit_durumu"] = "on_kayit",
             ["sinif_id"] = sinifId["papatya"],
             ["aday_kaynak"] = "google",
-            ["tanitim_ziyaret_tarihi"] = dy(bugun, -4),
-            ["istenen_baslangic"] = dy(bugun, 14),
+            ["tanitim_ziyaret_tarihi"] = GunEkle(bugun, -4),
+            ["istenen_baslangic"] = GunEkle(bugun, 14),
         }, null, new[]
         {
             new Kayit { ["veli_id"] = Veli("Gökçe Aydemir"), ["yakinlik"] = "anne", ["teslim"] = "yetkili", ["acil_kisi"] = 1, ["odeme_sorumlusu"] = 1 },
@@ -345,9 +343,9 @@ public static class MgDemo
 
         // ---------- Sözleşmeler + taksitler -------------------------------
         var sozId = new Dictionary<string, long>();
-        // Despite the name, this holds the full start date, not a month. Attendance compares each
-        // day against it so that no records appear before a child started.
-        var baslangicAy = new Dictionary<string, string>();  // kıst tespiti için
+        // Attendance compares each day against the start date so that no records appear before a
+        // child started.
+        var baslangiclar = new Dictionary<string, string>();  // kıst tespiti için
         var yarim = app.SektorAyarOndalik("yarim_ay_orani", 0.5m);
         foreach (var ct in cocuklar)
         {
@@ -358,12 +356,12 @@ public static class MgDemo
             bool kist = ct.Ek.ContainsKey("kist");
             // A mid-term ("kist") child starts 41 days after the term start. Every later step that
             // needs the child's start uses this value, not bd.
-            string bas = kist ? dy(bd, 41) : bd;   // ara dönemde başlar
+            string bas = kist ? GunEkle(bd, 41) : bd;   // ara dönemde başlar
             // The billed month count for the term, with partial months weighted by the half-month
             // ratio from the sector settings (0.5 by default).
             decimal ay = Mg.KistAy(bas, bd, bit, yarim);
             bool pesin = ct.Ek.ContainsKey("pesin");
-            string imza = kist ? dy(bas, -5) : dy(bd, -(int)Demo.Sayi(20, 75));
+            string imza = kist ? GunEkle(bas, -5) : GunEkle(bd, -(int)Demo.Sayi(20, 75));
             sozId[ct.Ad] = app.Kaydet("sozlesme", new Kayit
             {
                 ["cocuk_id"] = cid,
@@ -378,16 +376,16 @@ public static class MgDemo
                 ["ozel_indirim"] = ct.Ek.TryGetValue("ozel", out var oi) ? oi : 0,
                 ["burs"] = ct.Ek.ContainsKey("ucretsiz") ? "ucretsiz" : "yok",
                 ["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 10m),
-                ["pesinat"] = pesin ? 0m : Eb("ucret_materyal") + Eb("ucret_kayit"),
+                ["pesinat"] = pesin ? 0m : Ucret("ucret_materyal") + Ucret("ucret_kayit"),
                 ["taksit_sayisi"] = pesin ? 1 : kist ? 8 : 10,
                 ["ilk_taksit_tarihi"] = pesin
                     ? imza
-                    : kist ? dy(bas, 30).Substring(0, 8) + "05" : bd.Substring(0, 8) + "05",
+                    : kist ? GunEkle(bas, 30).Substring(0, 8) + "05" : bd.Substring(0, 8) + "05",
                 ["odeme_gunu"] = 5,
                 ["durum"] = "aktif",
                 ["notlar"] = kist ? "Ara dönem kaydı (kıst ücret)." : ct.Ek.ContainsKey("ucretsiz") ? "Ücretsiz öğrenci kontenjanı (burs kurulu kararı)." : null,
-            }, null, Ecekle(ch.Metin("hizmet_paketi"), ay, ct.Ek.ContainsKey("servis")), s);
-            baslangicAy[ct.Ad] = bas;
+            }, null, SozlesmeKalemleri(ch.Metin("hizmet_paketi"), ay, ct.Ek.ContainsKey("servis")), s);
+            baslangiclar[ct.Ad] = bas;
         }
         // Ön kayıttaki çocuk için taslak sözleşme
         app.Kaydet("sozlesme", new Kayit
@@ -395,16 +393,16 @@ public static class MgDemo
             ["cocuk_id"] = onKayitId,
             ["egitim_yili"] = e,
             ["tarih"] = bugun,
-            ["baslangic"] = dy(bugun, 14),
+            ["baslangic"] = GunEkle(bugun, 14),
             ["bitis"] = bit,
             ["hizmet_paketi"] = "tam_gun",
             ["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 10m),
             ["pesinat"] = 0,
             ["taksit_sayisi"] = 8,
-            ["ilk_taksit_tarihi"] = dy(bugun, 30).Substring(0, 8) + "05",
+            ["ilk_taksit_tarihi"] = GunEkle(bugun, 30).Substring(0, 8) + "05",
             ["odeme_gunu"] = 5,
             ["durum"] = "taslak",
-        }, null, Ecekle("tam_gun", Mg.KistAy(dy(bugun, 14), bd, bit, yarim), false), s);
+        }, null, SozlesmeKalemleri("tam_gun", Mg.KistAy(GunEkle(bugun, 14), bd, bit, yarim), false), s);
 
         // ---------- Tahsilatlar (vadesi gelen taksitler ödenmiş) ------------
         foreach (var ct in cocuklar)
@@ -419,16 +417,16 @@ public static class MgDemo
             {
                 string vade = Mg.Gun(t["vade_tarihi"]);
                 // Bilerek "taksit" türünden bazıları geciktirilir
-                if (ct.Ek.ContainsKey("gecikir") && t.Metin("tur") == "taksit" && string.CompareOrdinal(vade, dy(bugun, -40)) > 0) continue;
+                if (ct.Ek.ContainsKey("gecikir") && t.Metin("tur") == "taksit" && string.CompareOrdinal(vade, GunEkle(bugun, -40)) > 0) continue;
                 decimal tutar = t.Ondalik("tutar");
                 // Kısmi ödeme: son 25 günde vadesi gelen taksitler yarım ödenmiş
-                if (ct.Ek.ContainsKey("kismi") && string.CompareOrdinal(vade, dy(bugun, -25)) > 0 && t.Metin("tur") == "taksit")
+                if (ct.Ek.ContainsKey("kismi") && string.CompareOrdinal(vade, GunEkle(bugun, -25)) > 0 && t.Metin("tur") == "taksit")
                     tutar = Mg.Yuvarla(tutar / 2, 2);
                 // Zero amounts are skipped, such as lines of a free-place (burs) contract, so no
                 // empty payments are created.
                 if (tutar <= 0) continue;
                 // The down payment is paid on its due date. Instalments are paid 0–4 days early.
-                string odeme = t.Metin("tur") == "pesinat" ? vade : dy(vade, -(int)Demo.Sayi(0, 4));
+                string odeme = t.Metin("tur") == "pesinat" ? vade : GunEkle(vade, -(int)Demo.Sayi(0, 4));
                 app.Kaydet("tahsilat", new Kayit
                 {
                     ["tarih"] = string.CompareOrdinal(odeme, bugun) < 0 ? odeme : bugun,
@@ -441,7 +439,7 @@ public static class MgDemo
             }
         }
         // Selim'in sözleşmesi feshedildi
-        string fTar = dy(bugun, -9), fBas = dy(bd, 20);
+        string fTar = GunEkle(bugun, -9), fBas = GunEkle(bd, 20);
         app.Kaydet("sozlesme", new Kayit
         {
             ["durum"] = "feshedildi",
@@ -456,7 +454,7 @@ public static class MgDemo
         // are Saturday and Sunday, and today itself is excluded.
         while (gunler.Count < 10)
         {
-            d = dy(d, -1);
+            d = GunEkle(d, -1);
             if (Tr.IsoGun(Mg.TarihNesnesi(d)) < 6) gunler.Add(d);
         }
         // After reversing, index ^1 is the last working day and ^2 the one before it. The
@@ -472,13 +470,13 @@ public static class MgDemo
             {
                 // Skips days before the child's contract start, so mid-term Mert has no early
                 // records.
-                if (string.CompareOrdinal(g, baslangicAy[ct.Ad]) < 0) continue; // o tarihte henüz aktif değil
+                if (string.CompareOrdinal(g, baslangiclar[ct.Ad]) < 0) continue; // o tarihte henüz aktif değil
                 long cid = cocukId[ct.Ad];
                 // Geç alınan günlerde çocuk kesin gelmiş sayılır
-                bool geciktirenGunluk = ct.Ad == "Ela" && g == gecGun || ct.Ad == "Poyraz" && g == gecGun || ct.Ad == "Çınar" && g == dunGun;
+                bool gecAlinanGun = ct.Ad == "Ela" && g == gecGun || ct.Ad == "Poyraz" && g == gecGun || ct.Ad == "Çınar" && g == dunGun;
                 // Forcing 100 guarantees the "present" branch on the late-pickup days, so the late
                 // checkout times below are always written.
-                long olasilik = geciktirenGunluk ? 100 : Demo.Sayi(1, 100);
+                long olasilik = gecAlinanGun ? 100 : Demo.Sayi(1, 100);
                 // Roughly 7% excused absence, 3% unexcused, and the rest present.
                 if (olasilik <= 7)
                 {
@@ -544,9 +542,9 @@ public static class MgDemo
         }
 
         // ---------- Bugünkü yoklama -----------------------------------------
-        for (int k_ = 0; k_ < normal.Count; k_++)
+        for (int i = 0; i < normal.Count; i++)
         {
-            var ct = normal[k_];
+            var ct = normal[i];
             long cid = cocukId[ct.Ad];
             // Ada and Masal are excused today, Mira is absent with the parent unreachable, and
             // Yusuf, Aras and Eymen get no row at all, meaning not yet arrived.
@@ -579,7 +577,7 @@ public static class MgDemo
                 ["cocuk_id"] = cid,
                 ["tarih"] = bugun,
                 ["durum"] = "geldi",
-                ["giris_saati"] = "08:" + N2(k_ * 3 % 50 + 5),
+                ["giris_saati"] = "08:" + N2(i * 3 % 50 + 5),
                 ["getiren"] = ct.Anne,
                 ["ates"] = ct.Ad == "Kerem" ? 37.9m : null,
                 ["gozlem_notu"] = ct.Ad == "Kerem" ? "Burnu akıyor, gözlemde" : ct.Ad == "Çınar" ? "Dizinde bahçeden kalma sıyrık var" : null,
@@ -601,8 +599,8 @@ public static class MgDemo
                 if (ct.Sinif is not ("minik" or "papatya" or "lale")) continue;
                 // Reads the attendance stored above, so reports must come after attendance.
                 // Children without a "geldi" row get no report.
-                var yok = Mg.YoklamaBugun(app, cocukId[ct.Ad], g);
-                if (yok is null || yok.Metin("durum") != "geldi") continue;
+                var yoklama = Mg.YoklamaBugun(app, cocukId[ct.Ad], g);
+                if (yoklama is null || yoklama.Metin("durum") != "geldi") continue;
                 if (g == bugun)
                 {
                     // Bugünkü: sınıf öğretmeni henüz hazırlıyor (taslak)
@@ -654,23 +652,23 @@ public static class MgDemo
             ["verilis"] = "surup",
             ["saat_1"] = "10:00",
             ["saat_2"] = "15:00",
-            ["baslangic"] = dy(bugun, -2),
-            ["bitis"] = dy(bugun, 4),
+            ["baslangic"] = GunEkle(bugun, -2),
+            ["bitis"] = GunEkle(bugun, 4),
             ["veli_id"] = veliId["Pınar Aksoy"],
             ["veli_onay"] = 1,
             ["not"] = "Buzdolabında saklanır, çalkalanarak verilir.",
         }, null, null, s);
         // Son 2 gün iki doz da verilmiş (dün öğleden sonraki doz gecikmeli);
         // bugün henüz verilmedi
-        foreach (var gu in new[] { dy(bugun, -2), dy(bugun, -1) })
+        foreach (var gun in new[] { GunEkle(bugun, -2), GunEkle(bugun, -1) })
         {
-            Mg.IlacVer(app, talimat, "10:00", gu, "10:04", "");
+            Mg.IlacVer(app, talimat, "10:00", gun, "10:04", "");
             // Sets the giver for every row of that talimat and date. Running it again after the
             // second dose covers both doses of the day.
-            app.Db.Sorgu("UPDATE `ilac_verme` SET `veren` = ? WHERE `talimat_id` = ? AND `tarih` = ?", kOgret, talimat, gu);
+            app.Db.Sorgu("UPDATE `ilac_verme` SET `veren` = ? WHERE `talimat_id` = ? AND `tarih` = ?", kOgret, talimat, gun);
             // Yesterday's afternoon dose is 22 minutes late; the other days are 5.
-            Mg.IlacVer(app, talimat, "15:00", gu, gu == dy(bugun, -1) ? "15:22" : "15:05", "");
-            app.Db.Sorgu("UPDATE `ilac_verme` SET `veren` = ? WHERE `talimat_id` = ? AND `tarih` = ?", kOgret, talimat, gu);
+            Mg.IlacVer(app, talimat, "15:00", gun, gun == GunEkle(bugun, -1) ? "15:22" : "15:05", "");
+            app.Db.Sorgu("UPDATE `ilac_verme` SET `veren` = ? WHERE `talimat_id` = ? AND `tarih` = ?", kOgret, talimat, gun);
         }
         // Defne burun damlası: veli onayı bekleniyor
         app.Kaydet("ilac_talimati", new Kayit
@@ -681,7 +679,7 @@ public static class MgDemo
             ["verilis"] = "damla",
             ["saat_1"] = "12:30",
             ["baslangic"] = bugun,
-            ["bitis"] = dy(bugun, 3),
+            ["bitis"] = GunEkle(bugun, 3),
             ["veli_id"] = veliId["Seda Yılmaz"],
             ["veli_onay"] = 0,
             ["not"] = "Veli formu akşam imzalayıp getirecek.",
@@ -702,32 +700,32 @@ public static class MgDemo
         }, null, null, s);
 
         // ---------- Nehir: antihistaminik talimatı ----------------------------
-        var on = app.Kaydet("ilac_talimati", new Kayit
+        var nehirTalimati = app.Kaydet("ilac_talimati", new Kayit
         {
             ["cocuk_id"] = cocukId["Nehir"],
             ["ilac_adi"] = "Desloratadin şurup (antihistaminik)",
             ["doz"] = "2,5 ml",
             ["verilis"] = "surup",
             ["saat_1"] = "09:00",
-            ["baslangic"] = dy(bugun, -12),
+            ["baslangic"] = GunEkle(bugun, -12),
             ["bitis"] = bugun,
             ["veli_id"] = veliId["Aslı Güneş"],
             ["veli_onay"] = 1,
         }, null, null, s);
         // 12 ile 6 gün öncesi arasındaki hafta içi sabah dozları verilmiş
-        foreach (var gg in new[] { dy(bugun, -12), dy(bugun, -11), dy(bugun, -10), dy(bugun, -9), dy(bugun, -8), dy(bugun, -7), dy(bugun, -6) })
+        foreach (var gun in new[] { GunEkle(bugun, -12), GunEkle(bugun, -11), GunEkle(bugun, -10), GunEkle(bugun, -9), GunEkle(bugun, -8), GunEkle(bugun, -7), GunEkle(bugun, -6) })
         {
             // Weekend days in the 12–6 day window are skipped, so only weekday morning doses
             // exist.
-            if (Tr.IsoGun(Mg.TarihNesnesi(gg)) >= 6) continue;
-            Mg.IlacVer(app, on, "09:00", gg, "09:" + N2(Demo.Sayi(0, 25)), "");
+            if (Tr.IsoGun(Mg.TarihNesnesi(gun)) >= 6) continue;
+            Mg.IlacVer(app, nehirTalimati, "09:00", gun, "09:" + N2(Demo.Sayi(0, 25)), "");
         }
         // Bu dozları ikinci öğretmen vermiş
         app.Db.Sorgu(
             "UPDATE `ilac_verme` SET `veren` = ? " +
-            "WHERE `talimat_id` = ?", kOgret2, on);
+            "WHERE `talimat_id` = ?", kOgret2, nehirTalimati);
         // Bitiş 6 gün öncesine çekilir
-        app.Kaydet("ilac_talimati", new Kayit { ["bitis"] = dy(bugun, -6) }, on, null, s);
+        app.Kaydet("ilac_talimati", new Kayit { ["bitis"] = GunEkle(bugun, -6) }, nehirTalimati, null, s);
 
         // ---------- Menü: bugünden 10 gün öncesi ve sonrası -------------------
         var menu = new[]
@@ -742,7 +740,7 @@ public static class MgDemo
         };
         for (int g = -10; g <= 10; g++)
         {
-            string t = dy(bugun, g);
+            string t = GunEkle(bugun, g);
             if (g != 0 && Tr.IsoGun(Mg.TarihNesnesi(t)) >= 6) continue;
             // Adding 70 (a multiple of 7) keeps the index non-negative. For g = −10, (60 % 7) = 4.
             // Today always gets menu[0] and is written even on a weekend.
@@ -760,7 +758,7 @@ public static class MgDemo
         }
 
         // ---------- Olay tutanakları --------------------------------------
-        (string ad, int gun, string tur, string yer, string siddet, string olay, string mud, int? dk, string durum, int sevk)[]
+        (string ad, int gun, string tur, string yer, string siddet, string olay, string mudahale, int? dk, string durum, int sevk)[]
             olay = new (string, int, string, string, string, string, string, int?, string, int)[]
             {
                 ("Çınar", -1, "dusme", "Bahçe", "hafif", "Kaydıraktan inerken dizinin üstüne düştü, dizinde sıyrık oluştu.", "Yara temizlendi, yara bandı yapıldı, buz uygulandı.", 20, "kapandi", 0),
@@ -770,57 +768,57 @@ public static class MgDemo
             };
         foreach (var o in olay)
         {
-            var z = Demo.Sayi(10, 15);
-            var zd = Demo.Sayi(0, 59);
-            string zs = dy(bugun, o.gun) + " " + N2(z) + ":" + N2(zd) + ":00";
+            var saat = Demo.Sayi(10, 15);
+            var dakika = Demo.Sayi(0, 59);
+            string zaman = GunEkle(bugun, o.gun) + " " + N2(saat) + ":" + N2(dakika) + ":00";
             // The event time is parsed so the parent-notification time can be computed as event
             // time plus dk minutes. For example, 10:40 + 35 gives 11:15. A null dk leaves it
             // empty, as for today's open case.
-            DateTime zd2 = DateTime.ParseExact(zs, "yyyy-MM-dd HH:mm:ss", Inv);
+            DateTime olayZamani = DateTime.ParseExact(zaman, "yyyy-MM-dd HH:mm:ss", Inv);
             app.Kaydet("olay_tutanagi", new Kayit
             {
                 ["cocuk_id"] = cocukId[o.ad],
-                ["tarih_saat"] = zs,
+                ["tarih_saat"] = zaman,
                 ["tur"] = o.tur,
                 ["yer"] = o.yer,
                 ["siddet"] = o.siddet,
                 ["aciklama"] = o.olay,
-                ["mudahale"] = o.mud,
+                ["mudahale"] = o.mudahale,
                 ["saglik_sevk"] = o.sevk,
                 ["tanik"] = Demo.Sec(new[] { "Zeynep Arslan", "Merve Şahin", "Büşra Aydın" }),
-                ["veli_bilgilendirme"] = o.dk is null ? (string?)null : zd2.AddMinutes(o.dk.Value).ToString("yyyy-MM-dd HH:mm:ss", Inv),
+                ["veli_bilgilendirme"] = o.dk is null ? null : olayZamani.AddMinutes(o.dk.Value).ToString("yyyy-MM-dd HH:mm:ss", Inv),
                 ["durum"] = o.durum,
             }, null, null, s);
         }
 
         // ---------- Gezi ücreti (Yıldızlar) ---------------------------------
-        foreach (var ek in new[] { "Deniz", "Poyraz", "İpek", "Atlas", "Masal" })
+        foreach (var ad in new[] { "Deniz", "Poyraz", "İpek", "Atlas", "Masal" })
             app.Kaydet("taksit", new Kayit
             {
                 ["tur"] = "ek_ucret",
-                ["cocuk_id"] = cocukId[ek],
-                ["aciklama"] = "Bilim merkezi gezisi · " + ek,
-                ["vade_tarihi"] = dy(bugun, 6),
+                ["cocuk_id"] = cocukId[ad],
+                ["aciklama"] = "Bilim merkezi gezisi · " + ad,
+                ["vade_tarihi"] = GunEkle(bugun, 6),
                 ["tutar"] = 450,
                 ["durum"] = "acik",
             }, null, null, s);
 
         // ---- küçük yardımcılar ---------------------------------------------
-        decimal Eb(string k) => app.SektorAyarOndalik(k, 0m);
+        decimal Ucret(string k) => app.SektorAyarOndalik(k, 0m);
 
         // Builds the contract lines. Monthly items (education, meals, transport) use the month
         // count ay as quantity. Material and registration are one-off with quantity 1 and are
         // excluded from discounts, as is transport.
-        List<Kayit> Ecekle(string paket, decimal ay, bool servis, bool kayit = true)
+        List<Kayit> SozlesmeKalemleri(string paket, decimal ay, bool servis, bool kayit = true)
         {
             var liste = new List<Kayit>
             {
-                new() { ["kalem_turu"] = "egitim", ["aciklama"] = (paket == "tam_gun" ? "Tam gün" : "Yarım gün") + " eğitim ve bakım", ["miktar"] = ay, ["birim_fiyat"] = Eb(paket == "tam_gun" ? "ucret_tam_gun" : "ucret_yarim_gun"), ["indirim_uygulanir"] = 1 },
-                new() { ["kalem_turu"] = "yemek", ["aciklama"] = "Yemek", ["miktar"] = ay, ["birim_fiyat"] = Eb("ucret_yemek"), ["indirim_uygulanir"] = 1 },
+                new() { ["kalem_turu"] = "egitim", ["aciklama"] = (paket == "tam_gun" ? "Tam gün" : "Yarım gün") + " eğitim ve bakım", ["miktar"] = ay, ["birim_fiyat"] = Ucret(paket == "tam_gun" ? "ucret_tam_gun" : "ucret_yarim_gun"), ["indirim_uygulanir"] = 1 },
+                new() { ["kalem_turu"] = "yemek", ["aciklama"] = "Yemek", ["miktar"] = ay, ["birim_fiyat"] = Ucret("ucret_yemek"), ["indirim_uygulanir"] = 1 },
             };
-            if (servis) liste.Add(new Kayit { ["kalem_turu"] = "servis", ["aciklama"] = "Servis — Özlüce güzergâhı", ["miktar"] = ay, ["birim_fiyat"] = Eb("ucret_servis"), ["indirim_uygulanir"] = 0 });
-            liste.Add(new Kayit { ["kalem_turu"] = "materyal", ["aciklama"] = "Yıllık materyal ve kırtasiye", ["miktar"] = 1, ["birim_fiyat"] = Eb("ucret_materyal"), ["indirim_uygulanir"] = 0 });
-            if (kayit) liste.Add(new Kayit { ["kalem_turu"] = "kayit", ["aciklama"] = "Kayıt ücreti", ["miktar"] = 1, ["birim_fiyat"] = Eb("ucret_kayit"), ["indirim_uygulanir"] = 0 });
+            if (servis) liste.Add(new Kayit { ["kalem_turu"] = "servis", ["aciklama"] = "Servis — Özlüce güzergâhı", ["miktar"] = ay, ["birim_fiyat"] = Ucret("ucret_servis"), ["indirim_uygulanir"] = 0 });
+            liste.Add(new Kayit { ["kalem_turu"] = "materyal", ["aciklama"] = "Yıllık materyal ve kırtasiye", ["miktar"] = 1, ["birim_fiyat"] = Ucret("ucret_materyal"), ["indirim_uygulanir"] = 0 });
+            if (kayit) liste.Add(new Kayit { ["kalem_turu"] = "kayit", ["aciklama"] = "Kayıt ücreti", ["miktar"] = 1, ["birim_fiyat"] = Ucret("ucret_kayit"), ["indirim_uygulanir"] = 0 });
             return liste;
         }
     }

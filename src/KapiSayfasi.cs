@@ -86,17 +86,17 @@ public static class KapiSayfasi {
             if (c == null || !Var(cid)) return CY.Arayuz.Ui.Dikey(16, sekmeler,
                 CY.Arayuz.Ui.Kart(CY.Arayuz.Ui.Bos("Çocuk bulunamadı.", "ara",
                     CY.Arayuz.Ui.Buton("Kapı ekranı", "ikincil", "geri", () => Gec(new { }))), null, null, null, default));
-            var yok = Mg.YoklamaBugun(app, cid);
+            var yoklama = Mg.YoklamaBugun(app, cid);
             // An explicit "cikis" forces handover mode. With no explicit action, handover is
             // chosen only when the child arrived today and has no exit time yet. Every other case,
             // including an explicit "giris", opens the arrival form.
-            string md = islem == "cikis" || islem.Length == 0 && yok != null && yok.Metin("durum") == "geldi" && CY.Veri.Cevir.Bos(yok["cikis_saati"]) ? "cikis" : "giris";
+            string mod = islem == "cikis" || islem.Length == 0 && yoklama != null && yoklama.Metin("durum") == "geldi" && CY.Veri.Cevir.Bos(yoklama["cikis_saati"]) ? "cikis" : "giris";
             var yakinlar = Mg.Yakinlar(app, cid);
             var ustS = new List<System.Windows.UIElement> { CY.Arayuz.Ui.Rozet(CY.Veri.Cevir.Bos(c["sinif_id"]) ? "Sınıfsız" : app.GorunumAdi("sinif", c.Tam("sinif_id")), "mavi", true) };
             foreach (string a in Mg.Liste(c["alerjiler"])) ustS.Add(CY.Arayuz.Ui.Rozet(Mg.AlerjiAdi(a), "kirmizi", true));
             var ust = CY.Arayuz.Ui.Dikey(6, CY.Arayuz.Ui.Baslik(c.Metin("ad") + " " + c.Metin("soyad"), 2), MgArayuz.RozetSatiri(ustS));
 
-            if (md == "giris") {
+            if (mod == "giris") {
                 var secenekler = new List<CY.Arayuz.SecimOgesi>();
                 foreach (var y in yakinlar) {
                     // Relatives banned from pickup are never offered as the person who brought the
@@ -117,15 +117,15 @@ public static class KapiSayfasi {
                 var ates = CY.Arayuz.Ui.Sayi("Ateş (°C, isteğe bağlı)", null, 1, "°C", false, null, null, atesMin, atesMaks);
                 var gozlem = CY.Arayuz.Ui.Metin("Gözlem notu", null, "ör. dizinde sıyrık var, uykusuz geldi");
                 void Kaydet() => Calistir(cid, "giris", () => {
-                    var (gec, not) = Mg.Giris(app, cid, Mg.S(getiren.SeciliDeger), ates.Deger, Mg.S(gozlem.Deger));
-                    app.Bildir(gec ? "uyari" : "basari", not);
+                    var (uyari, mesaj) = Mg.Giris(app, cid, Mg.S(getiren.SeciliDeger), ates.Deger, Mg.S(gozlem.Deger));
+                    app.Bildir(uyari ? "uyari" : "basari", mesaj);
                     Gec(new { });
                 }, null);
                 var k = CY.Arayuz.Ui.Dikey(14, ust);
                 // A record that exists but is not "geldi" (for example excused) is shown, because
                 // saving an arrival overwrites that status with "Geldi".
-                if (yok != null && yok.Metin("durum") != "geldi")
-                    k.Children.Add(CY.Arayuz.Ui.Uyari("Bugün “" + (Mg.YoklamaDurum.TryGetValue(yok.Metin("durum"), out var dm) ? dm : yok.Metin("durum")) + "” olarak işaretlenmiş; giriş yapılırsa “Geldi” olur.", "bilgi"));
+                if (yoklama != null && yoklama.Metin("durum") != "geldi")
+                    k.Children.Add(CY.Arayuz.Ui.Uyari("Bugün “" + (Mg.YoklamaDurum.TryGetValue(yoklama.Metin("durum"), out var dm) ? dm : yoklama.Metin("durum")) + "” olarak işaretlenmiş; giriş yapılırsa “Geldi” olur.", "bilgi"));
                 k.Children.Add(CY.Arayuz.Ui.Form((getiren, CY.Arayuz.AlanGenisligi.UcteBir), (ates, CY.Arayuz.AlanGenisligi.UcteBir), (gozlem, CY.Arayuz.AlanGenisligi.UcteBir)));
                 k.Children.Add(CY.Arayuz.Ui.Yatay(8, CY.Arayuz.Ui.Buton("Girişi kaydet", "basari", "giris", Kaydet), CY.Arayuz.Ui.Buton("Vazgeç", "hayalet", null, () => Gec(new { }))));
                 return new CY.Arayuz.SayfaIcerigi(CY.Arayuz.Ui.Dikey(16, sekmeler, CY.Arayuz.Ui.Kart(k, "Sabah girişi")), "Kapı: giriş");
@@ -133,37 +133,37 @@ public static class KapiSayfasi {
 
             // Handover needs today's arrival first. A missing record or a non-"geldi" status leads
             // back to the arrival form for this child.
-            if (yok == null || yok.Metin("durum") != "geldi")
+            if (yoklama == null || yoklama.Metin("durum") != "geldi")
                 return CY.Arayuz.Ui.Dikey(16, sekmeler, CY.Arayuz.Ui.Kart(CY.Arayuz.Ui.Dikey(12, ust,
                     CY.Arayuz.Ui.Uyari("Bugün girişi yapılmamış; teslim için önce giriş kaydedin.", "uyari"),
                     CY.Arayuz.Ui.Buton("Giriş yap", "ana", "giris", () => Gec(new { cocuk = cid, islem = "giris" }))), "Teslim"));
             // A child who has already left shows only a summary, so a second handover is not
             // offered from this screen.
-            if (!CY.Veri.Cevir.Bos(yok["cikis_saati"]))
+            if (!CY.Veri.Cevir.Bos(yoklama["cikis_saati"]))
                 return CY.Arayuz.Ui.Dikey(16, sekmeler, CY.Arayuz.Ui.Kart(CY.Arayuz.Ui.Dikey(12, ust,
-                    CY.Arayuz.Ui.Uyari("Çocuk " + Mg.Hm(yok["cikis_saati"]) + " saatinde " + (CY.Veri.Cevir.Bos(yok["teslim_alan_id"]) ? string.Empty : app.GorunumAdi("veli", yok.Tam("teslim_alan_id"))) + " kişisine teslim edildi.", "basari")), "Teslim"));
+                    CY.Arayuz.Ui.Uyari("Çocuk " + Mg.Hm(yoklama["cikis_saati"]) + " saatinde " + (CY.Veri.Cevir.Bos(yoklama["teslim_alan_id"]) ? string.Empty : app.GorunumAdi("veli", yoklama.Tam("teslim_alan_id"))) + " kişisine teslim edildi.", "basari")), "Teslim"));
             var td = CY.Arayuz.Ui.Dikey(14, ust);
-            string wa = "Giriş " + Mg.Hm(yok["giris_saati"]) + (Mg.S(yok["getiren"]).Length > 0 ? " · getiren: " + yok.Metin("getiren") : string.Empty) + (yok["ates"] != null ? " · ateş " + CY.Veri.Tr.SayiKisa(yok["ates"], 4) + " °C" : string.Empty);
-            td.Children.Add(CY.Arayuz.Ui.Yazi(wa, true, 13, false, true));
+            string girisOzeti = "Giriş " + Mg.Hm(yoklama["giris_saati"]) + (Mg.S(yoklama["getiren"]).Length > 0 ? " · getiren: " + yoklama.Metin("getiren") : string.Empty) + (yoklama["ates"] != null ? " · ateş " + CY.Veri.Tr.SayiKisa(yoklama["ates"], 4) + " °C" : string.Empty);
+            td.Children.Add(CY.Arayuz.Ui.Yazi(girisOzeti, true, 13, false, true));
             var radyolar = new List<System.Windows.Controls.RadioButton>();
             var liste = new System.Windows.Controls.StackPanel();
             // The group name includes the child id, so radio groups belonging to different
             // children never share a selection.
             string grup = "teslim" + cid;
             for (int i = 0; i < yakinlar.Count; i++) {
-                var y = yakinlar[i]; string tdrm = y.Satir.Metin("teslim");
+                var y = yakinlar[i]; string teslimDurumu = y.Satir.Metin("teslim");
                 // Banned relatives still get a selectable row below. The ban itself is expected to
                 // be raised as the TESLİM YASAĞI error from Mg.Cikis and handled in Calistir.
-                if (tdrm == "yasakli") td.Children.Add(CY.Arayuz.Ui.Uyari("TESLİM YASAKLI: " + y.Kisi.Metin("ad_soyad") + (Mg.S(y.Satir["not"]).Length > 0 ? " — " + y.Satir.Metin("not") : string.Empty), "hata"));
+                if (teslimDurumu == "yasakli") td.Children.Add(CY.Arayuz.Ui.Uyari("TESLİM YASAKLI: " + y.Kisi.Metin("ad_soyad") + (Mg.S(y.Satir["not"]).Length > 0 ? " — " + y.Satir.Metin("not") : string.Empty), "hata"));
                 // A relative is preselected only when they are first in the list and marked
                 // "yetkili". Otherwise nobody is checked, and vid stays 0 unless staff pick
                 // someone.
-                liste.Children.Add(KisiSatiri(app, y, grup, i == 0 && tdrm == "yetkili", radyolar));
+                liste.Children.Add(KisiSatiri(app, y, grup, i == 0 && teslimDurumu == "yetkili", radyolar));
             }
             // The warning shows the fee as it would be if the handover happened right now. The fee
             // actually recorded comes from the receipt returned by Mg.Cikis.
-            var (gecd, gecuret) = Mg.GecAlma(app, Mg.SimdiSaat());
-            if (gecuret > 0) td.Children.Add(CY.Arayuz.Ui.Uyari("Kapanış " + kapanis + " · şu an teslim edilirse geç alma " + gecd + " dk, ücret " + CY.Veri.Tr.ParaBicim(gecuret, "₺") + " (müdür onayıyla cariye yazılır).", "uyari"));
+            var (gecDakika, gecUcret) = Mg.GecAlma(app, Mg.SimdiSaat());
+            if (gecUcret > 0) td.Children.Add(CY.Arayuz.Ui.Uyari("Kapanış " + kapanis + " · şu an teslim edilirse geç alma " + gecDakika + " dk, ücret " + CY.Veri.Tr.ParaBicim(gecUcret, "₺") + " (müdür onayıyla cariye yazılır).", "uyari"));
             td.Children.Add(yakinlar.Count > 0 ? liste : CY.Arayuz.Ui.Uyari("Bu çocuk için yakın tanımlanmamış; çocuk kartından teslim yetkililerini ekleyin.", "hata"));
             var dogrSecenek = new List<CY.Arayuz.SecimOgesi> { new CY.Arayuz.SecimOgesi("pin", "PIN kodu"), new CY.Arayuz.SecimOgesi("kimlik", "Kimlik kontrolü (PIN yok)") };
             // The manager-approval option is offered only to users flagged as manager.
@@ -236,23 +236,23 @@ public static class KapiSayfasi {
         // ---- KAPI LİSTESİ ----
         string q = Mg.S(b.Al("q")), sk = Mg.S(b.Al("sinif"));
         long fSinif = CY.Veri.Cevir.SayisalMi(sk) ? CY.Veri.Cevir.Tam(sk) : 0;
-        var k2 = new CY.Veri.Kosul { ["kayit_durumu"] = "aktif" } + erisim;
+        var kosul = new CY.Veri.Kosul { ["kayit_durumu"] = "aktif" } + erisim;
         // The class filter applies only to users who can see all classes. Restricted users are
         // already limited by erisim, and the picker is hidden from them below.
-        if (fSinif != 0 && erisim.Bos) k2["sinif_id"] = fSinif;
-        if (q.Length > 0) k2["ad ara"] = q;
-        var cocuklar = app.Listele("cocuk", k2, "ad ASC, soyad ASC");
-        var bug = new Dictionary<long, CY.Veri.Kayit>();
+        if (fSinif != 0 && erisim.Bos) kosul["sinif_id"] = fSinif;
+        if (q.Length > 0) kosul["ad ara"] = q;
+        var cocuklar = app.Listele("cocuk", kosul, "ad ASC, soyad ASC");
+        var bugunYoklama = new Dictionary<long, CY.Veri.Kayit>();
         // Today's attendance is keyed by child id. If a child somehow has more than one row, the
         // last row read wins.
-        foreach (var y in app.Db.Satirlar("SELECT * FROM `yoklama` WHERE `tarih` = ?", bugun)) bug[y.Tam("cocuk_id")] = y;
+        foreach (var y in app.Db.Satirlar("SELECT * FROM `yoklama` WHERE `tarih` = ?", bugun)) bugunYoklama[y.Tam("cocuk_id")] = y;
 
-        int ici = 0, tes = 0, gelmedi = 0, izin = 0;
+        int iceride = 0, teslimEdilen = 0, gelmedi = 0, izin = 0;
         var satirlarK = new List<object[]>();
         // Fever threshold setting, default 37.8. A reading equal to the threshold is flagged.
-        decimal ateseDak = app.SektorAyarOndalik("ates_esigi", 37.8m);
+        decimal atesEsigi = app.SektorAyarOndalik("ates_esigi", 37.8m);
         foreach (var c in cocuklar) {
-            long cocukId = c.Id; bug.TryGetValue(cocukId, out var y);
+            long cocukId = c.Id; bugunYoklama.TryGetValue(cocukId, out var y);
             UIElement dur; UIElement eylem;
             // The four branches sort every child into exactly one counter: no record, recorded but
             // not arrived, inside, or handed over.
@@ -264,14 +264,14 @@ public static class KapiSayfasi {
                 eylem = CY.Arayuz.Ui.Buton("Giriş", "ikincil", "giris", () => Gec(new { cocuk = cocukId, islem = "giris" }));
             } else if (CY.Veri.Cevir.Bos(y["cikis_saati"])) {
                 var ls = new List<UIElement> { CY.Arayuz.Ui.Rozet("İçeride · " + Mg.Hm(y["giris_saati"]), "yesil", true) };
-                if (y["ates"] != null && y.Ondalik("ates") >= ateseDak) ls.Add(CY.Arayuz.Ui.Rozet("Ateş " + CY.Veri.Tr.SayiKisa(y["ates"], 4), "kirmizi", true));
-                dur = MgArayuz.RozetSatiri(ls); ici++;
+                if (y["ates"] != null && y.Ondalik("ates") >= atesEsigi) ls.Add(CY.Arayuz.Ui.Rozet("Ateş " + CY.Veri.Tr.SayiKisa(y["ates"], 4), "kirmizi", true));
+                dur = MgArayuz.RozetSatiri(ls); iceride++;
                 eylem = CY.Arayuz.Ui.Buton("Teslim et", "ana", "cikis", () => Gec(new { cocuk = cocukId, islem = "cikis" }));
             } else {
                 var ls = new List<UIElement> { CY.Arayuz.Ui.Rozet("Teslim · " + Mg.Hm(y["cikis_saati"]), "mavi", true) };
                 if (y.Ondalik("gec_ucret") > 0) ls.Add(CY.Arayuz.Ui.Rozet("Geç " + y.Tam("gec_dakika") + " dk", "turuncu", true));
                 // Children already handed over get no action button in their row.
-                dur = MgArayuz.RozetSatiri(ls); tes++; eylem = null;
+                dur = MgArayuz.RozetSatiri(ls); teslimEdilen++; eylem = null;
             }
             satirlarK.Add(new object[] { CY.Arayuz.Ui.Baglanti(c.Metin("ad") + " " + c.Metin("soyad"), () => CY.Arayuz.Gezgin.Ac("cocuk", cocukId)),
                 CY.Veri.Cevir.Bos(c["sinif_id"]) ? "—" : app.GorunumAdi("sinif", c.Tam("sinif_id")), dur,
@@ -289,8 +289,8 @@ public static class KapiSayfasi {
         filtreOgeleri.Add(CY.Arayuz.Ui.Buton("Ara", "ikincil", "ara", Filtrele));
         foreach (UIElement el in filtreOgeleri) { if (el is System.Windows.FrameworkElement fe) fe.Margin = new System.Windows.Thickness(0, 4, 10, 4); filtre.Children.Add(el); }
         var ist = CY.Arayuz.Ui.DengeliIzgara([
-            CY.Arayuz.Ui.Istatistik("İçeride", ici.ToString(Inv), "gulumse", "yesil"),
-            CY.Arayuz.Ui.Istatistik("Teslim edilen", tes.ToString(Inv), "cikis", "mavi"),
+            CY.Arayuz.Ui.Istatistik("İçeride", iceride.ToString(Inv), "gulumse", "yesil"),
+            CY.Arayuz.Ui.Istatistik("Teslim edilen", teslimEdilen.ToString(Inv), "cikis", "mavi"),
             CY.Arayuz.Ui.Istatistik("Henüz gelmeyen", gelmedi.ToString(Inv), "saat", gelmedi > 0 ? "turuncu" : "gri", null, () => Gec(new { sekme = "gelmeyen" })),
             CY.Arayuz.Ui.Istatistik("İzinli / raporlu", izin.ToString(Inv), "takvim", "mor")]);
         var tablo = CY.Arayuz.Ui.Tablo(

@@ -144,14 +144,14 @@ namespace MinikGunce
                 kartlar.Add(Ui.Istatistik("Sınıf", sinif.Metin("ad"), "kep", uygun ? "yesil" : "kirmizi",
                     uygun ? "Yaş aralığına uygun" : "Dönem başında yaş aralığı dışında"));
             }
-            var bugun = Mg.YoklamaBugun(app, id);
-            string durum = bugun == null ? "Henüz gelmedi"
-                : bugun.Metin("durum") != "geldi"
-                    ? (Mg.YoklamaDurum.TryGetValue(bugun.Metin("durum"), out var d) ? d : bugun.Metin("durum"))
-                    : Cevir.Bos(bugun["cikis_saati"]) ? "İçeride · " + Mg.Hm(bugun["giris_saati"])
-                        : "Teslim edildi · " + Mg.Hm(bugun["cikis_saati"]);
+            var yoklama = Mg.YoklamaBugun(app, id);
+            string durum = yoklama == null ? "Henüz gelmedi"
+                : yoklama.Metin("durum") != "geldi"
+                    ? (Mg.YoklamaDurum.TryGetValue(yoklama.Metin("durum"), out var d) ? d : yoklama.Metin("durum"))
+                    : Cevir.Bos(yoklama["cikis_saati"]) ? "İçeride · " + Mg.Hm(yoklama["giris_saati"])
+                        : "Teslim edildi · " + Mg.Hm(yoklama["cikis_saati"]);
             kartlar.Add(Ui.Istatistik("Bugün", durum, "onay",
-                bugun != null && bugun.Metin("durum") == "geldi" ? "yesil" : "gri"));
+                yoklama != null && yoklama.Metin("durum") == "geldi" ? "yesil" : "gri"));
             if (Mg.MuhasebeGorur(app) && !Cevir.Bos(k["odeyen_veli_id"]))
             {
                 // The overdue amount belongs to the paying parent, so siblings with the same payer
@@ -378,8 +378,8 @@ namespace MinikGunce
         {
             // A teacher with no assigned class gets -1 instead of null, so the filter matches no
             // class; null means no filter and would show every class's doses.
-            long? siniflFiltresi = Mg.OgretmenMi(app) ? (long?)Mg.OgretmenSinif(app) ?? -1 : null;
-            var dozlar = Mg.IlacBugun(app, siniflFiltresi);
+            long? sinifFiltresi = Mg.OgretmenMi(app) ? (long?)Mg.OgretmenSinif(app) ?? -1 : null;
+            var dozlar = Mg.IlacBugun(app, sinifFiltresi);
             if (dozlar.Count == 0) return Ui.Bos("Bugün planlı ilaç dozu yok.", "saglik");
             var satirlar = dozlar.Select(d => new object[]
             {

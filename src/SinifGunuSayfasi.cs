@@ -49,12 +49,12 @@ public static class SinifGunuSayfasi
         var ilaclar = IlacBugun(app, sid).GroupBy(d => d.Talimat.Tam("cocuk_id")).ToDictionary(g => g.Key, g => g.ToList());
         var bebek = !Cevir.Bos(sinif["bebek_sinifi"]);
         // Uyku kontrolü aralığı sınıfın kartından gelir: en az 5 dk, girilmemişse 15 dk.
-        var v = Math.Max(5, sinif.Tam("uyku_kontrol_dk") is var dkv && dkv != 0 ? dkv : 15);
+        var kontrolAraligi = Math.Max(5, sinif.Tam("uyku_kontrol_dk") is var dkv && dkv != 0 ? dkv : 15);
         var secimler = new List<CheckBox>();
         var metinKutu = Metin(placeholder: "Etkinlik, ihtiyaç, not ya da biberon ml…");
         metinKutu.Width = 340;
 
-        void islem(string islem)
+        void Isle(string islem)
         {
             // Only checked boxes whose Tag holds a child id are used, and only if that child is in
             // the class shown. This keeps stale or foreign ids out.
@@ -96,7 +96,7 @@ public static class SinifGunuSayfasi
         }
 
         // ---- seçili çocuklara hızlı işlem ----
-        Button btn(string deger, string etiket, string tur = "ikincil") => Buton(etiket, tur, onTik: () => islem(deger));
+        Button btn(string deger, string etiket, string tur = "ikincil") => Buton(etiket, tur, onTik: () => Isle(deger));
         UIElement Grup(string baslik, params UIElement[] dugmeler)
         {
             var s = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 0, 0, 6) };
@@ -138,21 +138,21 @@ public static class SinifGunuSayfasi
         // unticks every box.
         tumu.Checked += (_, _) => secimler.Where(s => s.IsEnabled).ToList().ForEach(s => s.IsChecked = true);
         tumu.Unchecked += (_, _) => secimler.ForEach(s => s.IsChecked = false);
-        var yemek2 = Dikey(16);
+        var sayfa = Dikey(16);
         if (siniflar.Count > 1)
-            yemek2.Children.Add(Segment(siniflar.Select(s => (s.Metin("ad"), s.Id == sid, new System.Action(() => { ArayuzUzantilari.Parametre(b, "sinif", s.Id.ToString(Inv)).Yenile(); })))));
+            sayfa.Children.Add(Segment(siniflar.Select(s => (s.Metin("ad"), s.Id == sid, new System.Action(() => { ArayuzUzantilari.Parametre(b, "sinif", s.Id.ToString(Inv)).Yenile(); })))));
         var mevcut = cocuklar.Count(c => iceride(c.Id));
         var tamam = raporlar.Values.Count(r => r.Metin("durum") == "yayinlandi");
-        yemek2.Children.Add(DengeliIzgara(new UIElement[]
+        sayfa.Children.Add(DengeliIzgara(new UIElement[]
         {
             Istatistik("İçeride", mevcut + " / " + cocuklar.Count, "gulumse", "yesil"),
             Istatistik("Rapor girilen", raporlar.Count.ToString(Inv), "kitap", "mavi", tamam + " yayınlandı"),
             Istatistik("Bugünkü dozlar", dozlar.Count.ToString(Inv), "saglik", dozlar.Any(x => x.d.Durum == "gecikti") ? "kirmizi" : "turuncu"),
             Istatistik("Menü alerji çakışması", menuCak.Count.ToString(Inv), "yemek", menuCak.Count > 0 ? "kirmizi" : "gri", menu != null ? Tr.Kisalt(menu.Metin("ogle"), 40) : "Menü girilmemiş"),
         }));
-        if (dozlar.Count > 0) yemek2.Children.Add(Kart(Tablo(new TabloSutunu[] { new TabloSutunu("Saat"), "Çocuk", new TabloSutunu("İlaç", false, "1.6*"), new TabloSutunu("Durum"), new TabloSutunu(string.Empty) }, dozSatir), "Bugünün ilaçları"));
-        yemek2.Children.Add(Kart(islemler, "İşlem seç, sonra çocukları işaretle", tumu, "Önce kartlardaki kutularla çocukları seçin, sonra işlem düğmesine basın."));
-        yemek2.Children.Add(cocuklar.Count <= 0 ? (UIElement)Kart(Bos("Sınıfta aktif çocuk yok.", "gulumse")) : Izgara(cocuklar.Select(c =>
+        if (dozlar.Count > 0) sayfa.Children.Add(Kart(Tablo(new TabloSutunu[] { new TabloSutunu("Saat"), "Çocuk", new TabloSutunu("İlaç", false, "1.6*"), new TabloSutunu("Durum"), new TabloSutunu(string.Empty) }, dozSatir), "Bugünün ilaçları"));
+        sayfa.Children.Add(Kart(islemler, "İşlem seç, sonra çocukları işaretle", tumu, "Önce kartlardaki kutularla çocukları seçin, sonra işlem düğmesine basın."));
+        sayfa.Children.Add(cocuklar.Count <= 0 ? (UIElement)Kart(Bos("Sınıfta aktif çocuk yok.", "gulumse")) : Izgara(cocuklar.Select(c =>
         {
             yoklama.TryGetValue(c.Id, out var y); var icerde = iceride(c.Id); raporlar.TryGetValue(c.Id, out var r);
             // Rozetler sırayla: alerji, menüdeki alerjen, verilmemiş ilaç, fotoğraf izni, uyku.
@@ -170,7 +170,7 @@ public static class SinifGunuSayfasi
                 // min) plus 15 gives 845, shown as 14:05. The modulo 1440 wraps times past
                 // midnight: 23:55 + 15 = 1450 is shown as 00:10. The badge turns red once the
                 // current minute reaches that value.
-                var son = (Dk(kontroller.Count > 0 ? kontroller[^1] : r.Metin("uyku_bas")) ?? 0) + (int)v;
+                var son = (Dk(kontroller.Count > 0 ? kontroller[^1] : r.Metin("uyku_bas")) ?? 0) + (int)kontrolAraligi;
                 rozetler.Add(!bebek ? Rozet("Uyuyor " + Hm(r["uyku_bas"]), "mavi") : Rozet($"Uyuyor · kontrol {son % 1440 / 60:00}:{son % 60:00}", dk >= son ? "kirmizi" : "mavi"));
             }
             // Aktif çocuk kartının gün özeti: öğünler, uyku, bez/tuvalet, biberon, ruh hali.
@@ -192,7 +192,7 @@ public static class SinifGunuSayfasi
         }).ToList(), 4)!);
         var ipucu = Ipucu("Boş kalan alanlar listelenir, ardından sınıfın tüm taslak raporları yayınlanır.");
         ipucu.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-        yemek2.Children.Add(Yatay(12, Buton("Kontrol et ve günü yayınla", "ana", "gonder", onTik: () =>
+        sayfa.Children.Add(Yatay(12, Buton("Kontrol et ve günü yayınla", "ana", "gonder", onTik: () =>
         {
             try
             {
@@ -205,7 +205,7 @@ public static class SinifGunuSayfasi
             catch (Hata x) { app.Bildir("hata", HataMetni(x)); }
             b.Yenile();
         }), ipucu));
-        return new SayfaIcerigi(yemek2, "Sınıf günü · " + sinif.Metin("ad")) { AltBaslik = Tr.TarihUzun(bugun, true) + (bebek ? $" · bebek grubu, uyku kontrolü her {v} dk" : string.Empty) };
+        return new SayfaIcerigi(sayfa, "Sınıf günü · " + sinif.Metin("ad")) { AltBaslik = Tr.TarihUzun(bugun, true) + (bebek ? $" · bebek grubu, uyku kontrolü her {kontrolAraligi} dk" : string.Empty) };
     }
 
     // Çocuk kartı: seçim kutusu, ad, yaş, durum satırı, rozetler ve gün özeti.

@@ -56,15 +56,15 @@ public static class UcretHesaplaSayfasi
 
         // Ara dönem kaydında aylık kalemler kalan aylar üzerinden kıstlanır.
         // Kayıt ve materyal sabittir, kıstlanmaz.
-        decimal aylarIddia = Mg.KistAy(baslangic, donemBas, donemBit, app.SektorAyarOndalik("yarim_ay_orani", 0.5m));
+        decimal aySayisi = Mg.KistAy(baslangic, donemBas, donemBit, app.SektorAyarOndalik("yarim_ay_orani", 0.5m));
         // Dates are compared as ordinal strings, which relies on the yyyy-MM-dd form; any start
         // after the term start counts as mid-term even if the month count comes out full.
         bool kistVar = string.CompareOrdinal(baslangic, donemBas) > 0;
-        string aylarMetin = kistVar ? "Ara dönem: " + Tr.SayiKisa(aylarIddia, 4) + " ay" : "Tam dönem";
+        string aylarMetin = kistVar ? "Ara dönem: " + Tr.SayiKisa(aySayisi, 4) + " ay" : "Tam dönem";
         var kalemler = new List<Kayit>
-            { new() { ["kalem_turu"] = "egitim", ["aciklama"] = (paket == "tam_gun" ? "Tam gün" : "Yarım gün") + " eğitim ve bakım (" + aylarMetin + ")", ["miktar"] = aylarIddia, ["birim_fiyat"] = app.SektorAyarOndalik(paket == "tam_gun" ? "ucret_tam_gun" : "ucret_yarim_gun", 0m), ["indirim_uygulanir"] = 1 } };
-        if (yemek) kalemler.Add(new Kayit { ["kalem_turu"] = "yemek", ["aciklama"] = "Yemek (" + aylarMetin + ")", ["miktar"] = aylarIddia, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_yemek", 0m), ["indirim_uygulanir"] = 1 });
-        if (servis) kalemler.Add(new Kayit { ["kalem_turu"] = "servis", ["aciklama"] = "Servis (" + aylarMetin + ")", ["miktar"] = aylarIddia, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_servis", 0m), ["indirim_uygulanir"] = 0 });
+            { new() { ["kalem_turu"] = "egitim", ["aciklama"] = (paket == "tam_gun" ? "Tam gün" : "Yarım gün") + " eğitim ve bakım (" + aylarMetin + ")", ["miktar"] = aySayisi, ["birim_fiyat"] = app.SektorAyarOndalik(paket == "tam_gun" ? "ucret_tam_gun" : "ucret_yarim_gun", 0m), ["indirim_uygulanir"] = 1 } };
+        if (yemek) kalemler.Add(new Kayit { ["kalem_turu"] = "yemek", ["aciklama"] = "Yemek (" + aylarMetin + ")", ["miktar"] = aySayisi, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_yemek", 0m), ["indirim_uygulanir"] = 1 });
+        if (servis) kalemler.Add(new Kayit { ["kalem_turu"] = "servis", ["aciklama"] = "Servis (" + aylarMetin + ")", ["miktar"] = aySayisi, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_servis", 0m), ["indirim_uygulanir"] = 0 });
         // Materials and enrolment are fixed at quantity 1 and are not prorated.
         if (materyal) kalemler.Add(new Kayit { ["kalem_turu"] = "materyal", ["aciklama"] = "Yıllık materyal ve kırtasiye", ["miktar"] = 1, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_materyal", 0m), ["indirim_uygulanir"] = 0 });
         if (kayit) kalemler.Add(new Kayit { ["kalem_turu"] = "kayit", ["aciklama"] = "Kayıt ücreti", ["miktar"] = 1, ["birim_fiyat"] = app.SektorAyarOndalik("ucret_kayit", 0m), ["indirim_uygulanir"] = 0 });
@@ -83,7 +83,7 @@ public static class UcretHesaplaSayfasi
             ["pesin_indirim"] = pesin ? app.SektorAyarOndalik("pesin_indirim", 5m) : 0m, ["ozel_indirim"] = ozel,
             ["burs"] = ucretsiz ? "ucretsiz" : "yok", ["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 10m),
             ["pesinat"] = 0, ["taksit_sayisi"] = taksit, ["ilk_taksit_tarihi"] = ilk, ["odeme_gunu"] = odemeGunu,
-            ["durum"] = "taslak", ["notlar"] = kistVar ? "Ara dönem kaydı: aylık kalemler " + Tr.SayiKisa(aylarIddia, 4) + " ay üzerinden (başlangıç " + Tr.TarihBicim(baslangic) + ")." : null
+            ["durum"] = "taslak", ["notlar"] = kistVar ? "Ara dönem kaydı: aylık kalemler " + Tr.SayiKisa(aySayisi, 4) + " ay üzerinden (başlangıç " + Tr.TarihBicim(baslangic) + ")." : null
         };
         // Totals and per-item net amounts are computed from the header discounts and VAT; the
         // header and items are saved unchanged afterwards.
@@ -126,7 +126,7 @@ public static class UcretHesaplaSayfasi
         if (veliId == 0) kutu.Children.Add(Ui.Uyari("Çocuk kartında ödeme sorumlusu yok; sözleşme oluşturulamaz. Yakınlar tablosunda “ödeme sorumlusu” işaretleyin.", "hata"));
         if (ust.Ondalik("kardes_indirim") > 0) kutu.Children.Add(Ui.Uyari("Kardeş indirimi otomatik uygulandı: ödeme sorumlusunun bu eğitim yılında başka çocuk için sözleşmesi var (%" + Tr.SayiKisa(ust["kardes_indirim"], 4) + ").", "bilgi"));
         // Ara dönem kaydı: aylık kalemler aylık baza göre kıstlanır.
-        if (kistVar) kutu.Children.Add(Ui.Uyari("Ara dönem kaydı: " + Tr.TarihBicim(baslangic) + " başlangıcıyla aylık kalemler " + Tr.SayiKisa(aylarIddia, 4) + " ay üzerinden hesaplandı (ayın 15’inden " + (int.Parse(baslangic.Substring(8, 2), Inv) < 15 ? "önce: ilk ay tam" : "sonra: ilk ay yarım") + "). Kayıt ve materyal kıstlanmaz.", "bilgi"));
+        if (kistVar) kutu.Children.Add(Ui.Uyari("Ara dönem kaydı: " + Tr.TarihBicim(baslangic) + " başlangıcıyla aylık kalemler " + Tr.SayiKisa(aySayisi, 4) + " ay üzerinden hesaplandı (ayın 15’inden " + (int.Parse(baslangic.Substring(8, 2), Inv) < 15 ? "önce: ilk ay tam" : "sonra: ilk ay yarım") + "). Kayıt ve materyal kıstlanmaz.", "bilgi"));
         if (ustSinir) kutu.Children.Add(Ui.Uyari("Toplam indirim %" + Tr.SayiKisa(h.Oran, 4) + " — üst sınır %" + Tr.SayiKisa(maxInd, 4) + ". Bu sözleşmeyi yalnızca müdür oluşturabilir.", "hata"));
         var indirimParcalari = new List<string>();
         // Shown joined with "×", since the discounts are displayed as combining into the overall

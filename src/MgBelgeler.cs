@@ -68,7 +68,7 @@ public static class MgBelgeler
         b.Kutu("Ücret kalemleri (KDV dahil)", k =>
         {
             k.Tablo(new[] { "Kalem", "Açıklama", "Miktar", "Birim fiyat", "Tutar", "Net" },
-                    h.Kalemler.Select(x => new[] { KalemTurleri.TryGetValue(x.Metin("kalem_turu"), out var ay) ? ay : x.Metin("kalem_turu"),
+                    h.Kalemler.Select(x => new[] { KalemTurleri.TryGetValue(x.Metin("kalem_turu"), out var etiket) ? etiket : x.Metin("kalem_turu"),
                         K(x.Metin("aciklama")), Tr.SayiKisa(x["miktar"]), Tr.ParaBicim(x["birim_fiyat"]), Tr.ParaBicim(x["tutar"]), Tr.ParaBicim(x["net_tutar"]) }),
                     hizalar: new[] { 2, 3, 4, 5 });
             k.Toplamlar(
@@ -116,14 +116,14 @@ public static class MgBelgeler
         });
 
         // Genel koşullar (kurum işleyişine özel, KDV'siz faaliyet + tüm ücret kalemi mantığı).
-        string d = Tr.SayiKisa(app.SektorAyarOndalik("iade_kesinti", 10));
+        string kesinti = Tr.SayiKisa(app.SektorAyarOndalik("iade_kesinti", 10));
         var kosullar = new[]
         {
             "Kurum, çocuğa sözleşmede belirtilen süre ve paket kapsamında eğitim, bakım ve beslenme hizmeti verir. Resmî tatiller ve kurumun ilan ettiği ara tatiller ücretten düşülmez.",
             "Çocuk yalnızca çocuk kartında “teslim alabilir” olarak tanımlanan kişilere, PIN kodu ya da kimlik kontrolüyle teslim edilir. Teslim yasağı bulunan kişiye (mahkeme kararı vb.) teslim yapılmaz.",
             "Kapanış saatinden (" + AyarSaat(app, "kapanis_saati", "18:30") + ") sonra " + app.SektorAyarTam("gec_tolerans_dk", 10).ToString(Inv) + " dakikalık toleransı aşan teslimlerde, her başlayan 15 dakika için " + Tr.ParaBicim(app.SektorAyar("gec_ucret_15dk", 150)) + " geç alma ücreti uygulanır.",
             "Kurumda ilaç yalnızca veli imzalı ilaç verme izin formuyla, formdaki doz ve saatte verilir.",
-            "Sözleşmenin veli tarafından feshinde, eğitim ücretinin kullanılan gün oranındaki kısmı ile eğitim ücretinin %" + d +
+            "Sözleşmenin veli tarafından feshinde, eğitim ücretinin kullanılan gün oranındaki kısmı ile eğitim ücretinin %" + kesinti +
             "’i kesinti olarak, kullanılan aylara ait yemek/servis ücretleri ve kayıt ile materyal ücretleri iade edilmez; fazla ödenen tutar iade edilir.",
             "Vadesinde ödenmeyen taksitler için veliye yazılı/elektronik hatırlatma yapılır. Uyuşmazlıklarda kurumun bulunduğu yer tüketici hakem heyeti ve mahkemeleri yetkilidir."
         };

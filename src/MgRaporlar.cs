@@ -78,7 +78,7 @@ public static class MgRaporlar
         }
         // Waiting children with no class picked are counted apart here and added to the per-class
         // total only on the card, because they belong to no row.
-        int bekAlan = app.Say("cocuk", new CY.Veri.Kosul
+        int sinifsizBekleme = app.Say("cocuk", new CY.Veri.Kosul
         {
             ["kayit_durumu"] = "bekleme_listesi",
             ["sinif_id"] = null,
@@ -99,8 +99,8 @@ public static class MgRaporlar
                     alt: topK != 0
                         ? "Doluluk %" + Tr.SayiKisa(Mg.Yuvarla((decimal)topA / topK * 100, 1))
                         : null),
-                Ui.Istatistik("Bekleme listesi", Sayi(topBek + bekAlan), "saat", "sari",
-                    alt: bekAlan != 0 ? Sayi(bekAlan) + " çocuk sınıf seçilmeden bekliyor" : null),
+                Ui.Istatistik("Bekleme listesi", Sayi(topBek + sinifsizBekleme), "saat", "sari",
+                    alt: sinifsizBekleme != 0 ? Sayi(sinifsizBekleme) + " çocuk sınıf seçilmeden bekliyor" : null),
                 Ui.Istatistik("Ücretsiz öğrenci", Sayi(ucKont) + " / " + Sayi(beklenen), "kalp",
                     ucKont < beklenen ? "turuncu" : "yesil",
                     "Kontenjan: aktif çocukların %" + Tr.SayiKisa(kontOran)),
@@ -179,15 +179,15 @@ public static class MgRaporlar
         static object Para(decimal x) => Ui.Kalin(Tr.ParaBicim(x));
 
         // Running sum of all rows, used for the footer and the overdue total card.
-        var gecici = new Yas();
+        var toplam = new Yas();
         var satirlar = new List<object[]>();
         foreach (var (veliId, p) in sirali)
         {
-            gecici.Gelmemis += p.Gelmemis;
-            gecici.G30 += p.G30;
-            gecici.G60 += p.G60;
-            gecici.G90 += p.G90;
-            gecici.G90p += p.G90p;
+            toplam.Gelmemis += p.Gelmemis;
+            toplam.G30 += p.G30;
+            toplam.G60 += p.G60;
+            toplam.G90 += p.G90;
+            toplam.G90p += p.G90p;
             satirlar.Add(new object[]
             {
                 app.GorunumAdi("veli", veliId),
@@ -216,7 +216,7 @@ public static class MgRaporlar
 
         var izgara = Ui.Izgara(new System.Windows.UIElement[]
             {
-                Ui.Istatistik("Vadesi geçen toplam", Tr.ParaBicim(gecici.Geciken), "uyari", "kirmizi"),
+                Ui.Istatistik("Vadesi geçen toplam", Tr.ParaBicim(toplam.Geciken), "uyari", "kirmizi"),
                 Ui.Istatistik("Bu ay vadesi gelen", Tr.ParaBicim(buAy), "takvim", "mavi"),
                 Ui.Istatistik("Bu ay tahsilat", Tr.ParaBicim(tahBu), "para", "yesil",
                     alt: buAy > 0 ? "Oran %" + Tr.SayiKisa(Mg.Yuvarla(tahBu / buAy * 100, 1)) : null),
@@ -235,8 +235,8 @@ public static class MgRaporlar
             satirlar,
             new object[]
             {
-                Ui.Kalin("Toplam"), Para(gecici.Gelmemis), Para(gecici.G30), Para(gecici.G60),
-                Para(gecici.G90), Para(gecici.G90p), Para(gecici.Geciken),
+                Ui.Kalin("Toplam"), Para(toplam.Gelmemis), Para(toplam.G30), Para(toplam.G60),
+                Para(toplam.G90), Para(toplam.G90p), Para(toplam.Geciken),
             },
             i => Gezgin.Ac("veli", sirali[i].Key),
             "Açık alacak yok.",
@@ -451,7 +451,7 @@ public static class MgRaporlar
                 });
             }
         }
-        var izgarakart = Ui.Kart(
+        var cakismaKarti = Ui.Kart(
             Ui.Tablo(
                 new[]
                 {
@@ -466,7 +466,7 @@ public static class MgRaporlar
                 "Önümüzdeki 7 günün menüsünde çakışma yok.",
                 true),
             "Önümüzdeki 7 gün menü çakışmaları");
-        return Ui.Dikey(16, matris, izgarakart);
+        return Ui.Dikey(16, matris, cakismaKarti);
     }
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

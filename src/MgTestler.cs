@@ -38,7 +38,7 @@ public static class MgTestler
     /// Every contract built here has 10% VAT, no down payment and 3 instalments due on the 5th,
     /// starting 2099-09-05.
     /// </summary>
-    static Kayit el(long c, long v) => new Kayit
+    static Kayit Sozlesme(long c, long v) => new Kayit
     {
         ["cocuk_id"] = c, ["veli_id"] = v, ["egitim_yili"] = "2099-2100",
         ["tarih"] = "2099-08-01", ["baslangic"] = "2099-09-01", ["bitis"] = "2100-06-30",
@@ -49,7 +49,7 @@ public static class MgTestler
     /// <summary>
     /// One line of 10 × 10000 gives a gross total of 100000, with the discount allowed to apply.
     /// </summary>
-    static System.Collections.Generic.List<Kayit> em() => new()
+    static System.Collections.Generic.List<Kayit> EgitimKalemleri() => new()
     { new Kayit { ["kalem_turu"] = "egitim", ["aciklama"] = "Eğitim", ["miktar"] = 10,
         ["birim_fiyat"] = 10000, ["indirim_uygulanir"] = 1 } };
 
@@ -82,7 +82,7 @@ public static class MgTestler
             var v = Veli(app, "Test Veli Kardeş");
             long c1 = Cocuk(app, "Abla", new Kayit { ["odeyen_veli_id"] = v });
             long c2 = Cocuk(app, "Kardeş", new Kayit { ["odeyen_veli_id"] = v });
-            long s1 = app.Kaydet("sozlesme", el(c1, v), null, em());
+            long s1 = app.Kaydet("sozlesme", Sozlesme(c1, v), null, EgitimKalemleri());
             var r1 = app.Bul("sozlesme", s1);
             // The first child of a payer gets no sibling discount, so net stays at 10 × 10000 =
             // 100000.
@@ -96,7 +96,7 @@ public static class MgTestler
                 "Taksitler 33.333,33 / 33.333,34 olmalı: " + D(tk[0]["tutar"]) + " / " + D(tk[2]["tutar"]));
             // Due dates step by one month on the payment day: 2099-09-05, then 2099-10-05.
             app.Dogrula(Mg.Gun(tk[1]["vade_tarihi"]) == "2099-10-05", "İkinci vade 05.10.2099 olmalı: " + D(tk[1]["vade_tarihi"]));
-            long s2 = app.Kaydet("sozlesme", el(c2, v), null, em());
+            long s2 = app.Kaydet("sozlesme", Sozlesme(c2, v), null, EgitimKalemleri());
             var r2 = app.Bul("sozlesme", s2);
             // The expected rate is read from the same setting the engine uses, with 10 as the
             // fallback. A changed setting therefore does not break the test.

@@ -48,7 +48,7 @@ namespace MinikGunce
                 "FROM `taksit` WHERE `durum` IN ('acik','kismi') AND `vade_tarihi` < ? GROUP BY `veli_id`",
                 bugun).OrderByDescending(r => r.Ondalik("borc")).ToList();
 
-            var velioSecim = new List<CheckBox>();
+            var veliSecim = new List<CheckBox>();
             var kayitlar = new List<object[]>();
             decimal toplam = 0;
             foreach (var r in gruplar)
@@ -65,7 +65,7 @@ namespace MinikGunce
                 int gun = Tr.GunFarki(Mg.Gun(r["en_eski"]), bugun);
                 string wa = Mg.WhatsApp(veli.MetinVeyaNull("telefon"), Mg.BorcMesaji(app, veli, borc));
                 var kutu = new CheckBox { Tag = vid, ToolTip = "Seç", VerticalAlignment = VerticalAlignment.Center };
-                velioSecim.Add(kutu);
+                veliSecim.Add(kutu);
 
                 var eylemler = new List<UIElement>();
                 // The WhatsApp button appears only when a link could be built from the phone
@@ -77,9 +77,9 @@ namespace MinikGunce
                 }
                 // The debt is rounded to two decimals before it pre-fills the payment form, so the
                 // form does not receive the raw SUM precision.
-                decimal kals = Mg.Yuvarla(borc, 2);
+                decimal kalan = Mg.Yuvarla(borc, 2);
                 eylemler.Add(Ui.Buton("Tahsilat", "hayalet", "para",
-                    () => Gezgin.YeniKayit("tahsilat", new { veli_id = vid, tutar = kals }), null));
+                    () => Gezgin.YeniKayit("tahsilat", new { veli_id = vid, tutar = kalan }), null));
 
                 kayitlar.Add(new object[]
                 {
@@ -110,7 +110,7 @@ namespace MinikGunce
                     // The selection is read when the button is clicked, not when the page is
                     // drawn. Each box's Tag holds the parent id as a long, and the cast relies on
                     // that.
-                    var veliler = velioSecim.Where(k => k.IsChecked == true).Select(k => (long)k.Tag).ToList();
+                    var veliler = veliSecim.Where(k => k.IsChecked == true).Select(k => (long)k.Tag).ToList();
                     if (!KayitIslemleri.Dene(app, () =>
                     {
                         // The empty-selection check runs inside Dene so the Hata reaches the user
@@ -279,38 +279,38 @@ namespace MinikGunce
         static object EkUcretEkrani(Uygulama app, SayfaBaglami b, UIElement sekmeler, UIElement[] aksiyonlar, string bugun)
         {
             var siniflar = app.Listele("sinif", new Kosul { ["aktif"] = 1 }, "yas_min_ay ASC");
-            var simalar = siniflar.Select(s => new SecimOgesi(s.Id.ToString(Inv),
+            var sinifSecenekleri = siniflar.Select(s => new SecimOgesi(s.Id.ToString(Inv),
                 s.Metin("ad") + " (" + s.Tam("aktif_cocuk").ToString(Inv) + " çocuk)")).ToList();
 
             var aciklama = Ui.Metin("Açıklama", null, "ör. Bahar gezisi — Tarihi Çarşı");
             var tutar = Ui.Para("Tutar (KDV dahil, çocuk başı)");
             var vade = Ui.Tarih("Vade", Mg.TarihNesnesi(Tr.TarihEkle(bugun, 7, "day")));
-            var hedef = Ui.Secim("Hedef", simalar, null, "Tüm kurum (aktif çocuklar)");
-            var hiziliaksiyon = new WrapPanel();
+            var hedef = Ui.Secim("Hedef", sinifSecenekleri, null, "Tüm kurum (aktif çocuklar)");
+            var hizliAksiyonlar = new WrapPanel();
             foreach (var o in new[] { "Gezi ücreti", "Kitap seti", "Yıl sonu gösterisi kostümü", "Fotoğraf albümü" })
             {
                 var d = Ui.Buton(o, "hayalet", null, () => { aciklama.Deger = o; }, null);
                 d.Margin = new Thickness(0, 0, 6, 0);
-                hiziliaksiyon.Children.Add(d);
+                hizliAksiyonlar.Children.Add(d);
             }
             var tahakkuk = Ui.Buton("Ek ücreti tahakkuk ettir", "ana", "ekle", () =>
             {
                 // With no due date picked, the instalment falls due today, so it counts as overdue
                 // from tomorrow.
-                string ac = Mg.S(aciklama.Deger), vt = vade.Deger.HasValue ? Mg.TarihMetni(vade.Deger.Value) : bugun;
-                decimal tt = tutar.Deger ?? 0;
-                var simaId = Mg.S(hedef.SeciliDeger);
+                string aciklamaMetni = Mg.S(aciklama.Deger), vadeTarihi = vade.Deger.HasValue ? Mg.TarihMetni(vade.Deger.Value) : bugun;
+                decimal birimTutar = tutar.Deger ?? 0;
+                var sinifId = Mg.S(hedef.SeciliDeger);
                 int n = 0;
                 int atlanan = 0;
                 if (!KayitIslemleri.Dene(app, () =>
                 {
                     // The amount is per child and VAT-inclusive. Zero, negative or missing amounts
                     // are rejected, and a null amount was already turned into 0 above.
-                    if (ac.Length == 0 || tt <= 0) throw new Hata("Açıklama ve tutar girin.");
+                    if (aciklamaMetni.Length == 0 || birimTutar <= 0) throw new Hata("Açıklama ve tutar girin.");
                     var kosul = new Kosul { ["kayit_durumu"] = "aktif" };
                     // Only a positive numeric class id narrows the target. An empty selection, "0"
                     // or a non-numeric value means all active children in the institution.
-                    if (Cevir.SayisalMi(simaId) && Cevir.Tam(simaId) != 0) kosul["sinif_id"] = Cevir.Tam(simaId);
+                    if (Cevir.SayisalMi(sinifId) && Cevir.Tam(sinifId) != 0) kosul["sinif_id"] = Cevir.Tam(sinifId);
                     var veliler = new List<long>();
                     app.Db.Islem(() =>
                     {
@@ -330,9 +330,9 @@ namespace MinikGunce
                                     ["tur"] = "ek_ucret",
                                     ["cocuk_id"] = c.Id,
                                     ["veli_id"] = c.Tam("odeyen_veli_id"),
-                                    ["aciklama"] = ac + " · " + c.Metin("ad"),
-                                    ["vade_tarihi"] = vt,
-                                    ["tutar"] = tt,
+                                    ["aciklama"] = aciklamaMetni + " · " + c.Metin("ad"),
+                                    ["vade_tarihi"] = vadeTarihi,
+                                    ["tutar"] = birimTutar,
                                     ["durum"] = "acik",
                                 }, null, null, KaydetSecenek.SessizSecenek);
                                 // Each paying parent is recorded once, even with several children
@@ -344,15 +344,15 @@ namespace MinikGunce
                         }
                         finally { Mg.Ertele(false); }
                         // Velilerin (birden çok çocuğuna yazılsa bile tek kez) toplam bakiyesinden tahsilatlara dağıt.
-                        foreach (long vv in veliler) Mg.VeliDagit(app, vv);
+                        foreach (long veliId in veliler) Mg.VeliDagit(app, veliId);
                     });
                 }))
                     return;
                 // Listeners are notified, and the user is taken to the list, only when Dene
                 // reports success. A failed transaction leaves the form as it was.
                 KayitIslemleri.Duyur("taksit");
-                app.Bildir("basari", n.ToString(Inv) + " çocuk için “" + ac + "” ek ücreti (" +
-                                     Tr.ParaBicim(tt, "₺") + ") tahakkuk etti." +
+                app.Bildir("basari", n.ToString(Inv) + " çocuk için “" + aciklamaMetni + "” ek ücreti (" +
+                                     Tr.ParaBicim(birimTutar, "₺") + ") tahakkuk etti." +
                     (atlanan > 0 ? " " + atlanan.ToString(Inv) + " çocukta ödeme sorumlusu olmadığı için atlandı." : ""));
                 Gezgin.Liste("taksit", new { tur = "ek_ucret" });
             }, null);
@@ -360,7 +360,7 @@ namespace MinikGunce
 
             var govde = Ui.Dikey(16, sekmeler, Ui.Kart(Ui.Dikey(12,
                 Ui.Form((aciklama, AlanGenisligi.Yarim), (tutar, AlanGenisligi.Yarim),
-                        (vade, AlanGenisligi.Yarim), (hedef, AlanGenisligi.Yarim)), hiziliaksiyon, tahakkuk),
+                        (vade, AlanGenisligi.Yarim), (hedef, AlanGenisligi.Yarim)), hizliAksiyonlar, tahakkuk),
                 "Toplu ek ücret", null, "Her aktif çocuğun ödeme sorumlusuna ayrı bir “ek ücret” taksiti yazılır."));
             return Sayfa(b, govde, aksiyonlar);
         }
